@@ -296,7 +296,7 @@ namespace ItemManiaAutoRelist
                 Task completed = await Task.WhenAny(completion.Task, delay);
                 if (completed != completion.Task)
                 {
-                    Dictionary<string, object> removed;
+                    TaskCompletionSource<Dictionary<string, object>> removed;
                     _pending.TryRemove(id, out removed);
                     throw new TimeoutException(method + " 응답 시간이 초과되었습니다.");
                 }

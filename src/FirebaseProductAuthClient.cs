@@ -239,7 +239,7 @@ namespace ItemManiaAutoRelist
             }
 
             var signUpUrl = "https://identitytoolkit.googleapis.com/v1/accounts:signUp?key=" +
-                            Uri.EscapeDataString(ProductAuthSettings.WebApiKey);
+                            Uri.EscapeDataString(ProductAuthSettings.FirebaseWebApiKey);
             var signUpPayload = new Dictionary<string, object>
             {
                 ["email"] = request.Email,
@@ -974,7 +974,7 @@ namespace ItemManiaAutoRelist
                 using (var rollbackTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
                 {
                     var rollbackUrl = "https://identitytoolkit.googleapis.com/v1/accounts:delete?key=" +
-                                      Uri.EscapeDataString(ProductAuthSettings.WebApiKey);
+                                      Uri.EscapeDataString(ProductAuthSettings.FirebaseWebApiKey);
                     var rollbackPayload = new Dictionary<string, object>
                     {
                         ["idToken"] = buyerIdToken,
@@ -1048,7 +1048,7 @@ namespace ItemManiaAutoRelist
             }
 
             var url = "https://identitytoolkit.googleapis.com/v1/accounts:signInWithPassword?key=" +
-                      Uri.EscapeDataString(ProductAuthSettings.WebApiKey);
+                      Uri.EscapeDataString(ProductAuthSettings.FirebaseWebApiKey);
             var requestPayload = new Dictionary<string, object>
             {
                 ["email"] = normalizedEmail,
@@ -1095,7 +1095,7 @@ namespace ItemManiaAutoRelist
             }
 
             var updateUrl = "https://identitytoolkit.googleapis.com/v1/accounts:update?key=" +
-                            Uri.EscapeDataString(ProductAuthSettings.WebApiKey);
+                            Uri.EscapeDataString(ProductAuthSettings.FirebaseWebApiKey);
             var updatePayload = new Dictionary<string, object>
             {
                 ["idToken"] = current.IdToken,
@@ -1241,7 +1241,7 @@ namespace ItemManiaAutoRelist
         private async Task<ProductAuthSession> RefreshAsync(string refreshToken, string rememberedEmail, CancellationToken token)
         {
             var url = "https://securetoken.googleapis.com/v1/token?key=" +
-                      Uri.EscapeDataString(ProductAuthSettings.WebApiKey);
+                      Uri.EscapeDataString(ProductAuthSettings.FirebaseWebApiKey);
             // The refresh endpoint takes a form-encoded body and answers in snake_case (user_id,
             // id_token, expires_in), unlike the camelCase sign-in response.
             var payload = "grant_type=refresh_token&refresh_token=" + Uri.EscapeDataString(refreshToken ?? "");
@@ -1492,7 +1492,7 @@ namespace ItemManiaAutoRelist
             return "https://firestore.googleapis.com/v1/projects/" +
                    Uri.EscapeDataString(ProductAuthSettings.FirebaseProjectId) +
                    "/databases/(default)/documents/" +
-                   Uri.EscapeDataString(ProductAuthSettings.LicenseCollection);
+                   Uri.EscapeDataString(ProductAuthSettings.LicenseCollectionName);
         }
 
         private static void EnsureConfigured()

@@ -254,7 +254,7 @@ namespace ItemManiaAutoRelist
                     out validationMessage))
             {
                 throw new ProductAuthException(
-                    "다운로드 주소는 https://gartera.example/downloads/ 또는 기존 호환 다운로드 주소의 .exe·.zip 파일만 허용됩니다.",
+                    "다운로드 주소는 https://release-host.example/downloads/ 또는 기존 호환 다운로드 주소의 .exe·.zip 파일만 허용됩니다.",
                     true,
                     false);
             }
@@ -346,8 +346,8 @@ namespace ItemManiaAutoRelist
         /// 50 MiB, which is 52,428,800 bytes; a size of 0 is refused.
         /// </summary>
         internal const long MaximumPackageBytes = 50L * 1024L * 1024L;
-        private const string PrimaryAllowedHost = "gartera.example";
-        private const string LegacyAllowedHost = "legacy-downloads.example";
+        private const string PrimaryAllowedHost = "release-host.example";
+        private const string LegacyAllowedHost = "product-site.example";
 
         internal static bool IsAllowedPackageSize(long sizeBytes)
         {
@@ -457,8 +457,8 @@ namespace ItemManiaAutoRelist
 
         private static bool IsAllowedAuthority(string authority)
         {
-            // Strips the four characters of ":443", so "gartera.example:443" is checked as
-            // "gartera.example".
+            // Strips the four characters of ":443", so "release-host.example:443" is checked as
+            // "release-host.example".
             return IsAllowedHost(authority) ||
                 (authority != null &&
                     authority.EndsWith(":443", StringComparison.OrdinalIgnoreCase) &&

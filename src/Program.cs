@@ -1,16 +1,138 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Speech.Synthesis;
 using System.Text;
+using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace ItemManiaAutoRelist
 {
+    internal static class Program
+    {
+        private const string RestartWaitArgument = "--restart-wait";
+        private const string SelfTestArgument = "--self-test";
+        // The running instance holds the mutex until it exits. A second start sets the exit event,
+        // which asks the running instance to close, and then waits for the mutex.
+        private const string InstanceMutexName = @"Local\ItemManiaAutoRelist.Instance";
+        private const string ExitEventName = @"Local\ItemManiaAutoRelist.Exit";
+
+        [STAThread]
+        internal static int Main(string[] args)
+        {
+            args = args ?? new string[0];
+            if (args.Contains(SelfTestArgument, StringComparer.OrdinalIgnoreCase))
+            {
+                return SelfTest.Run();
+            }
+
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            bool restartWait = args.Contains(RestartWaitArgument, StringComparer.OrdinalIgnoreCase);
+            bool createdNewEvent;
+            using (var exitEvent = new EventWaitHandle(false, EventResetMode.AutoReset, ExitEventName, out createdNewEvent))
+            using (var instanceMutex = new Mutex(false, InstanceMutexName))
+            {
+                // After a log-out the previous instance is already closing, so it is only awaited.
+                if (!createdNewEvent && !restartWait)
+                {
+                    exitEvent.Set();
+                }
+                bool ownsMutex;
+                try
+                {
+                    ownsMutex = instanceMutex.WaitOne(TimeSpan.FromSeconds(60));
+                }
+                catch (AbandonedMutexException)
+                {
+                    ownsMutex = true;
+                }
+                if (!ownsMutex)
+                {
+                    return 1;
+                }
+                RegisteredWaitHandle exitWait = ThreadPool.RegisterWaitForSingleObject(
+                    exitEvent,
+                    delegate { CloseOpenForms(); },
+                    null,
+                    Timeout.Infinite,
+                    true);
+                try
+                {
+                    var client = new FirebaseProductAuthClient();
+                    ProductAuthSession session;
+                    using (var loginDialog = new ProductLoginDialog(client))
+                    {
+                        if (loginDialog.ShowDialog() != DialogResult.OK || loginDialog.Session == null)
+                        {
+                            return 0;
+                        }
+                        session = loginDialog.Session;
+                    }
+                    Application.Run(new MainForm(client, session));
+                    return 0;
+                }
+                finally
+                {
+                    exitWait.Unregister(null);
+                    instanceMutex.ReleaseMutex();
+                }
+            }
+        }
+
+        internal static ProcessStartInfo CreateRestartWaitStartInfo()
+        {
+            return new ProcessStartInfo
+            {
+                FileName = Application.ExecutablePath,
+                Arguments = RestartWaitArgument,
+                UseShellExecute = false,
+                CreateNoWindow = true
+            };
+        }
+
+        /// <summary>
+        /// Starts a new instance that waits until this one has exited and then opens the login
+        /// window again.
+        /// </summary>
+        internal static bool TryScheduleRestartAfterCurrentProcessExits(out string error)
+        {
+            error = "";
+            try
+            {
+                using (Process.Start(CreateRestartWaitStartInfo()))
+                {
+                }
+                return true;
+            }
+            catch (Exception exception)
+            {
+                error = exception.Message;
+                return false;
+            }
+        }
+
+        private static void CloseOpenForms()
+        {
+            Form[] forms = Application.OpenForms.Cast<Form>().ToArray();
+            foreach (Form form in forms.Reverse())
+            {
+                try
+                {
+                    form.BeginInvoke(new Action(form.Close));
+                }
+                catch
+                {
+                }
+            }
+        }
+    }
+
     internal static class ProductSessionStore
     {
         /// <summary>

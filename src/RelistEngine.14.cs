@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Speech.Recognition;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;

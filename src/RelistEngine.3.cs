@@ -108,9 +108,9 @@ namespace ItemManiaAutoRelist
             bool division = string.Equals(template.GoodsType, "division", StringComparison.OrdinalIgnoreCase);
             if (division)
             {
-                if (!TryParseQuantityValue(template.QuantityMin, out decimal min)
-                    || !TryParseQuantityValue(template.QuantityMax, out decimal max)
-                    || !TryParseQuantityValue(template.DivisionUnit, out decimal size))
+                if (!TryParsePositiveWholeNumber(template.QuantityMin, out decimal min)
+                    || !TryParsePositiveWholeNumber(template.QuantityMax, out decimal max)
+                    || !TryParsePositiveWholeNumber(template.DivisionUnit, out decimal size))
                 {
                     return false;
                 }
@@ -118,7 +118,7 @@ namespace ItemManiaAutoRelist
                 values.Add(max);
                 values.Add(size);
             }
-            else if (!TryParseQuantityValue(template.Quantity, out decimal amount))
+            else if (!TryParsePositiveWholeNumber(template.Quantity, out decimal amount))
             {
                 return false;
             }
@@ -184,15 +184,15 @@ namespace ItemManiaAutoRelist
             if (template == null || !template.IsUsable()) return false;
             if (string.Equals(template.GoodsType, "division", StringComparison.OrdinalIgnoreCase))
             {
-                return TryParsePositiveDecimal(template.QuantityMin, out decimal min)
-                    && TryParsePositiveDecimal(template.QuantityMax, out decimal max)
+                return TryParsePositiveNumber(template.QuantityMin, out decimal min)
+                    && TryParsePositiveNumber(template.QuantityMax, out decimal max)
                     && min <= max
-                    && TryParsePositiveDecimal(template.DivisionUnit, out _)
-                    && TryParsePositiveDecimal(template.DivisionPrice, out _);
+                    && TryParsePositiveNumber(template.DivisionUnit, out _)
+                    && TryParsePositiveNumber(template.DivisionPrice, out _);
             }
-            return TryParsePositiveDecimal(template.Price, out _)
+            return TryParsePositiveNumber(template.Price, out _)
                 && (!MarketplaceTradeCategory.RequiresGeneralQuantity(template.UserGoods) ||
-                    TryParsePositiveDecimal(template.Quantity, out _));
+                    TryParsePositiveNumber(template.Quantity, out _));
         }
 
         private bool IsReferenceTemplateReadyForCloning(ListingTemplate template)

@@ -101,7 +101,7 @@ namespace ItemManiaAutoRelist
             }
 
             // Page numbers start at 1. Zero or negative pages open the first page.
-            await NavigateToListingPageAsync(Math.Max(1, entry.Page), token, allowServerJump: true);
+            await NavigateToListingPageAsync(Math.Max(1, entry.Page), token, forceReload: true);
             // Continuations run asynchronously so nothing awaiting this task runs inline on the
             // thread that raises DialogOpened.
             var alert = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);

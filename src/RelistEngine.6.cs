@@ -109,7 +109,7 @@ namespace ItemManiaAutoRelist
 
                     // The VPN is checked only until it has been confirmed once. A failure also
                     // drops the login confirmation, so login is checked again once the VPN is up.
-                    if (_config.VpnEnabled && !_hasConfirmedVpn && !await EnsureVpnReadyAsync(token))
+                    if (_config.VpnEnabled && !_hasConfirmedVpn && !await EnsureVpnReadyAsync(token, false))
                     {
                         _hasConfirmedLogin = false;
                         _status.RunState = VpnProviderSettings.DisplayName(_config.VpnProvider) + " 연결 대기";

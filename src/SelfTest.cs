@@ -260,7 +260,7 @@ namespace ItemManiaAutoRelist
                 int premiumExclusionSkipped = 0;
                 for (int i = 0; i < premiumExclusionTitles.Length; i++)
                 {
-                    string[] newlyReserved = PremiumListingExclusionPolicy.ReserveMatchingWord(
+                    string newlyReserved = PremiumListingExclusionPolicy.ReserveMatchingWord(
                         premiumExclusionTitles[i],
                         "레드팀, 돼지팀",
                         reservedPremiumCounts);

@@ -1,0 +1,6 @@
+namespace ItemManiaAutoRelist
+{
+    internal sealed class FirebaseProductMarketplaceCredentialClient
+    {
+    }
+}

@@ -1,0 +1,7 @@
+using System;
+using System.Windows.Forms;
+
+namespace ItemManiaAutoRelist {
+internal static class LogTextBoxViewport {
+}
+}

@@ -1,0 +1,6 @@
+using System.Drawing;
+
+namespace ItemManiaAutoRelist {
+internal sealed class MainThemePalette {
+}
+}

@@ -1,0 +1,6 @@
+namespace ItemManiaAutoRelist
+{
+    internal static class ProductUpdateInstaller
+    {
+    }
+}

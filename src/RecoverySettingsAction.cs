@@ -1,0 +1,14 @@
+namespace ItemManiaAutoRelist
+{
+    internal enum RecoverySettingsAction
+    {
+        None,
+        ReplaceBodyImages,
+        CheckTitlesAndCharacters,
+        ReplaceAllProductDetails,
+        CleanUpSecondaryListings,
+        ConfigureLogin,
+        DeleteAccount,
+        OpenOtherListingReview
+    }
+}

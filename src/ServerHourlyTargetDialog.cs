@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace ItemManiaAutoRelist
+{
+    internal sealed class ServerHourlyTargetDialog : Form
+    {
+    }
+}

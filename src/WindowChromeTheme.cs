@@ -1,0 +1,7 @@
+using System;
+using System.Drawing;
+
+namespace ItemManiaAutoRelist {
+internal static class WindowChromeTheme {
+}
+}
