@@ -203,7 +203,7 @@ namespace ItemManiaAutoRelist
                 else
                 {
                     result.Append(
-                        WebUtility.HtmlEncode(lines[index]));
+                        System.Web.HttpUtility.HtmlEncode(lines[index]));
                 }
                 result.Append("</p>");
             }

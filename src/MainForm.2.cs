@@ -1068,6 +1068,9 @@ namespace ItemManiaAutoRelist
                             // This must be set before Close(), or the next FormClosing would be
                             // cancelled again and shutdown would loop.
                             _closeApproved = true;
+                            // Mono ignores Close on a disabled form, so input is enabled again
+                            // for this last, approved close.
+                            Enabled = true;
                             Close();
                         }
                     }

@@ -14,25 +14,18 @@ namespace ItemManiaAutoRelist
         private async void SelectAccountCredentials(int accountIndex)
         {
             if (accountIndex < 0 || accountIndex >= _dashboards.Length) return;
-            using (var dialog = new AccountCredentialDialog(AccountConfig.GetRegularCredentialIndex(accountIndex), AccountConfig.GetRegularAccountLabel(accountIndex)))
+            using (var dialog = new AccountCredentialDialog(AccountConfig.GetRegularCredentialIndex(accountIndex), null, AccountConfig.GetRegularAccountLabel(accountIndex)))
             {
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                var credential = dialog.Credential;
-                // An OK result with no credential is taken to mean another popup is still open.
-                // Nothing is saved and the user is asked to retry.
-                if (credential == null)
-                {
-                    MessageBox.Show(this, "다른 팝업창이 아직 열려 있습니다. 모든 서버 선택 팝업을 닫은 뒤 다시 선택해 주세요.", "로그인 정보 인식 대기", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    return;
-                }
+                var credential = new AccountCredential { UserId = dialog.UserId, Password = dialog.Password };
 
                 // This is read before the save so the log line and the failure title describe the
                 // state before this dialog changed it.
                 bool replacingExisting = AccountCredentialStore.Exists(AccountConfig.GetRegularCredentialIndex(accountIndex));
                 // Both buttons are disabled while the save is awaited so a second credential
                 // dialog or a run cannot start during the await.
-                ButtonCredentialAccount.Enabled = false;
-                ButtonRunAccount.Enabled = false;
+                _dashboards[accountIndex].CredentialButton.Enabled = false;
+                _dashboards[accountIndex].StartButton.Enabled = false;
                 try
                 {
                     // The server save comes first. The local selection reset, the discovery cache
@@ -62,6 +55,8 @@ namespace ItemManiaAutoRelist
                     // The credential is wiped in every case, success or failure, so the plain
                     // password does not stay in memory after the save attempt.
                     if (!IsDisposed) credential.Clear();
+                    // The buttons come back once the save has finished either way.
+                    if (!IsDisposed) { _dashboards[accountIndex].CredentialButton.Enabled = true; RefreshRunButtons(); }
                 }
             }
         }
@@ -449,8 +444,7 @@ namespace ItemManiaAutoRelist
                 return;
             }
 
-            await TryStartAccountAutoRelistAsync(
-                index, refreshInquiriesWhenStartPrepareFails: true);
+            await TryStartAccountAutoRelistAsync(index);
         }
     }
 }

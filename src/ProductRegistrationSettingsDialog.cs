@@ -618,9 +618,11 @@ namespace ItemManiaAutoRelist
         {
             var getControlState = typeof(Control).GetMethod("GetState", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
             // Visible reports false for every control of a form that has never been shown, so the
-            // control's own visibility flag is read through the non-public GetState. If that
-            // method is not found, every control counts as hidden and the self-test fails.
-            bool IsVisible(Control control) { return control != null && getControlState != null && (bool)getControlState.Invoke(control, new object[] { 2 }); }
+            // control's own visibility flag is read through the non-public GetState, or on Mono
+            // through its VisibleInternal. If neither is found, every control counts as hidden and
+            // the self-test fails.
+            var monoVisibleInternal = typeof(Control).GetProperty("VisibleInternal", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            bool IsVisible(Control control) { return control != null && (getControlState != null ? (bool)getControlState.Invoke(control, new object[] { 2 }) : monoVisibleInternal != null && (bool)monoVisibleInternal.GetValue(control, null)); }
 
             var scope = new AccountMarketplaceScope { GameName = "아이온2", GameCode = "5799", TradeCategory = "money" };
             using (var dialog = new ProductRegistrationSettingsDialog(0, scope, 3, null, null, "만", "테스트 상품", "판매자", "테스트 내용", "", false))

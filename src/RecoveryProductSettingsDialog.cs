@@ -1861,12 +1861,13 @@ namespace ItemManiaAutoRelist
                 dialog.PrepareForEmbedding(true);
                 dialog.PerformLayout();
                 var embeddedScrollParent = dialog.Controls.OfType<ScrollableControl>().FirstOrDefault();
-                if (embeddedScrollParent != null) embeddedScrollParent.PerformLayout();
+                // Mono lays out a panel's scroll bars only once it has a handle.
+                if (embeddedScrollParent != null) { IntPtr handle = embeddedScrollParent.Handle; embeddedScrollParent.PerformLayout(); }
                 bool scrollableAfterEmbedding = embeddedScrollParent != null
                     && dialog.AutoScrollMinSize == Size.Empty
                     && embeddedScrollParent.AutoScroll
                     && embeddedScrollParent.AutoScrollMinSize.Height > embeddedScrollParent.ClientSize.Height
-                    && embeddedScrollParent.VerticalScroll.Visible;
+                    && (embeddedScrollParent.VerticalScroll.Visible || IsScrollBarSetVisibleOnMono(embeddedScrollParent.VerticalScroll));
                 // A non-default action is set first, so the test proves that CancelSettings really
                 // resets it.
                 dialog.RequestedAction = RecoverySettingsAction.ReplaceAllProductDetails;
@@ -1875,6 +1876,19 @@ namespace ItemManiaAutoRelist
                     && dialog.RequestedAction == RecoverySettingsAction.None
                     && dialog.DialogResult == DialogResult.Cancel;
             }
+        }
+
+        /// <summary>
+        /// Mono's ScrollProperties.Visible is false until the form is shown, so there the scroll
+        /// bar's own visibility flag is read instead.
+        /// </summary>
+        private static bool IsScrollBarSetVisibleOnMono(ScrollProperties properties)
+        {
+            if (Type.GetType("Mono.Runtime") == null) return false;
+            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            var scrollBar = typeof(ScrollProperties).GetField("scroll_bar", flags)?.GetValue(properties) as Control;
+            var visibleInternal = typeof(Control).GetProperty("VisibleInternal", flags);
+            return scrollBar != null && visibleInternal != null && (bool)visibleInternal.GetValue(scrollBar, null);
         }
 
         /// <summary>
