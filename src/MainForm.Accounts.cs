@@ -118,7 +118,6 @@ namespace ItemManiaAutoRelist
                 return;
             }
             AccountConfig[] configs = AccountConfig.CreateDefaults(count);
-            MainThemePalette palette = _darkTheme ? MainThemePalette.Dark : MainThemePalette.Light;
             for (int index = previousCount; index < count; index++)
             {
                 _dashboards[index] = BuildAccountDashboard(index);
@@ -128,8 +127,6 @@ namespace ItemManiaAutoRelist
                 SidebarAccountButton sideButton = CreateSidebarAccountButton(index);
                 _sideAccountButtons[index] = sideButton;
                 _sideAccountListLayout.Controls.Add(sideButton, 0, index + 1);
-                ApplyThemeToChildren(_dashboards[index].Root, palette);
-                ApplyAccountDashboardTheme(_dashboards[index], index, palette);
                 InitializeRegularAccountRuntime(index, configs[index]);
                 RefreshCredentialButton(index);
                 if (_statuses[index] != null) RenderStatus(index, _statuses[index]);
@@ -345,8 +342,8 @@ namespace ItemManiaAutoRelist
                 _accountAdditionInProgress = false;
                 if (!IsDisposed && !_closeInProgress)
                 {
+                    // Keeps the visible index inside the shorter list and lays the cards out again.
                     RefreshAccountAccess();
-                    SelectWorkspaceAccount(Math.Min(accountIndex, _configuredRegularAccountCount - 1));
                 }
             }
         }

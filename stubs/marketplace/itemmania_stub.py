@@ -423,7 +423,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def log_message(self, fmt, *args):
         if os.environ.get("ITEMMANIA_STUB_VERBOSE"):
-            sys.stderr.write("%s %s\n" % (self.address_string(), fmt % args))
+            sys.stderr.write("%s %s %s\n" % (datetime.now().strftime("%H:%M:%S.%f")[:-3], self.address_string(), fmt % args))
 
     # ----- plumbing -----
     def send(self, status, body, content_type="text/html; charset=utf-8", headers=None):
