@@ -95,7 +95,7 @@ update-ca-certificates >/dev/null
 cert-sync --quiet /etc/ssl/certs/ca-certificates.crt >/dev/null
 
 # Chromium's NSS store, for root and for the user who called sudo, if any.
-homes="$HOME"
+homes="${HOME:-/root}"
 if [ -n "${SUDO_USER:-}" ] && [ "$SUDO_USER" != root ]; then
     homes="$homes $(getent passwd "$SUDO_USER" | cut -d: -f6)"
 fi

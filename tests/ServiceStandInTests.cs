@@ -143,11 +143,13 @@ namespace ItemManiaAutoRelist.Tests
         }
 
         [Fact]
-        public async Task PurchaseDialogOrderStaysPendingUntilThePaymentIsConfirmed()
+        public void PurchaseDialogOrderStaysPendingUntilThePaymentIsConfirmed()
         {
             TestStorage.InitializeNewUser();
-            await _service.LoadCatalogAsync(Catalog);
             ProductAuthSession session = NewSession();
+            // This test pumps the dialog's messages itself and never awaits, since the dialog's
+            // continuations run on this thread.
+            Run(_service.LoadCatalogAsync(Catalog));
             using (ProductPurchaseDialog dialog = ProductPurchaseDialog.CreateRenewal(session))
             {
                 dialog.Show();
@@ -160,7 +162,7 @@ namespace ItemManiaAutoRelist.Tests
                 controls.OfType<TextBox>().Single(box => box.Parent == billingLabel.Parent && box.Top == billingLabel.Top).Text = "홍길동";
                 order.PerformClick();
                 Label orderLabel = null;
-                PumpUntil(() => (orderLabel = Descendants(dialog).OfType<Label>()
+                PumpUntil(() => (orderLabel = controls.OfType<Label>()
                     .FirstOrDefault(label => label.Text.Contains("주문번호: ORD-"))) != null && check.Enabled);
                 // The renewal starts at the licence's 3 accounts on the first plan: 15,000 + 2 × 5,000.
                 Assert.Contains("입금 금액: 25,000원", orderLabel.Text);
@@ -170,7 +172,7 @@ namespace ItemManiaAutoRelist.Tests
                 check.PerformClick();
                 PumpUntil(() => controls.OfType<Label>().Any(label => label.Text == "아직 입금 확인 전입니다. 잠시 후 다시 자동 확인합니다."));
 
-                await _service.MarkPaidAsync(orderId);
+                Run(_service.MarkPaidAsync(orderId));
                 check.PerformClick();
                 PumpUntil(() => dialog.DialogResult == DialogResult.OK);
             }
@@ -218,6 +220,12 @@ namespace ItemManiaAutoRelist.Tests
                     MaximumAccounts = 3
                 }
             };
+        }
+
+        private static void Run(Task task)
+        {
+            PumpUntil(() => task.IsCompleted);
+            task.GetAwaiter().GetResult();
         }
 
         private static void PumpUntil(Func<bool> condition)

@@ -97,7 +97,7 @@ def js_string(value):
 
 
 class Site:
-    """The in-memory marketplace. Every public method takes the lock."""
+    """The in-memory marketplace. Request handlers use it while holding its lock."""
 
     def __init__(self):
         self.lock = threading.RLock()
@@ -426,13 +426,21 @@ class Handler(BaseHTTPRequestHandler):
             sys.stderr.write("%s %s %s\n" % (datetime.now().strftime("%H:%M:%S.%f")[:-3], self.address_string(), fmt % args))
 
     # ----- plumbing -----
+    # A stalled client must not hold a thread for ever.
+    timeout = 30
+
     def send(self, status, body, content_type="text/html; charset=utf-8", headers=None):
+        """Keeps the response; dispatch writes it once the site lock is released."""
         data = body if isinstance(body, bytes) else body.encode("utf-8")
+        self._response = (status, content_type, list(headers or []), data)
+
+    def flush_response(self):
+        status, content_type, headers, data = self._response
         self.send_response(status)
         self.send_header("Content-Type", content_type)
         self.send_header("Content-Length", str(len(data)))
         self.send_header("Cache-Control", "no-store")
-        for key, value in (headers or []):
+        for key, value in headers:
             self.send_header(key, value)
         self.end_headers()
         if self.command != "HEAD":
@@ -445,8 +453,7 @@ class Handler(BaseHTTPRequestHandler):
         self.send(302, "", headers=[("Location", location)] + list(headers or []))
 
     def read_body(self):
-        length = int(self.headers.get("Content-Length") or 0)
-        return self.rfile.read(length) if length > 0 else b""
+        return self._body
 
     def read_form(self):
         return parse_qs(self.read_body().decode("utf-8", "replace"), keep_blank_values=True)
@@ -479,20 +486,26 @@ class Handler(BaseHTTPRequestHandler):
         self.dispatch("POST")
 
     def dispatch(self, method):
+        # The body is read before the site lock is taken, and the response written after it is
+        # released, so a slow client never holds up the others.
+        length = int(self.headers.get("Content-Length") or 0)
+        self._body = self.rfile.read(length) if length > 0 else b""
         parts = urlsplit(self.path)
         query = parse_qs(parts.query, keep_blank_values=True)
         route = ROUTES.get((method, parts.path.lower()))
         if route is None and method == "HEAD":
             route = ROUTES.get(("GET", parts.path.lower()))
-        if route is None:
-            if method == "GET" and parts.path.startswith("/upload/"):
-                return self.upload_file(parts.path)
-            return self.send(404, page("페이지 없음", "<p>요청하신 페이지를 찾을 수 없습니다.</p>"))
-        try:
-            with SITE.lock:
+        with SITE.lock:
+            if route is not None:
                 route(self, query)
+            elif method == "GET" and parts.path.startswith("/upload/"):
+                self.upload_file(parts.path)
+            else:
+                self.send(404, page("페이지 없음", "<p>요청하신 페이지를 찾을 수 없습니다.</p>"))
+        try:
+            self.flush_response()
         except (BrokenPipeError, ConnectionResetError):
-            pass
+            self.close_connection = True
 
     def q(self, query, name, default=""):
         values = query.get(name)
@@ -731,8 +744,7 @@ class Handler(BaseHTTPRequestHandler):
         self.send_json({"result": "ok", "url": ORIGIN + "/upload/" + name})
 
     def upload_file(self, path):
-        with SITE.lock:
-            stored = SITE.uploads.get(path[len("/upload/"):])
+        stored = SITE.uploads.get(path[len("/upload/"):])
         if stored is None:
             return self.send(404, b"", "text/plain")
         self.send(200, stored[1], stored[0])
@@ -1134,6 +1146,7 @@ class TlsServer(ThreadingHTTPServer):
 
     def finish_request(self, request, client_address):
         try:
+            request.settimeout(Handler.timeout)
             request = self.context.wrap_socket(request, server_side=True)
         except (ssl.SSLError, OSError):
             return

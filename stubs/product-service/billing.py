@@ -4,7 +4,8 @@ promotionQuote, promotionUsageStats and deleteBuyerAccount.
 
 It answers unpaid. The catalogue, discount code, trial coupon code and bank details come only
 from what it is given (a JSON file at start, or POST /__test/catalog); with nothing given the
-catalogue is refused. An order is created pending and stays pending (or becomes expired); only
+catalogue is refused. An order is created pending and stays pending (or becomes expired); it is
+visible only to the bearer token that created it (tokens are not checked further). Only
 POST /__test/mark-paid, which only tests call, marks it paid. Nothing here grants a licence:
 redeemTrialCoupon is refused, there is no SMS gateway (createSmsGatewayPairing is refused), and
 account-upgrade orders are refused because the licence (its current account count) is not

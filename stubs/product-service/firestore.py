@@ -53,6 +53,8 @@ class FirestoreStore:
             project = urllib.parse.unquote(match.group(1))
             database = urllib.parse.unquote(match.group(2))
             segments = [urllib.parse.unquote(s) for s in (match.group(3) or "").split("/") if s]
+            if any("/" in segment for segment in segments):
+                raise FirestoreError(400, "INVALID_ARGUMENT", "A document id cannot contain '/'.")
             action = match.group(4)
             root = (project, database)
             if action == "commit" and method == "POST" and not segments:
