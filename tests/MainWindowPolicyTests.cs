@@ -73,37 +73,43 @@ namespace ItemManiaAutoRelist.Tests
         [Fact]
         public void MissingServerDialogReturnsCheckedServersAndChosenReference()
         {
-            MarketplaceStartPreflightResult preflight = CreatePreflight();
-            using (var dialog = new MissingServerSelectionDialog(0, AccountMarketplaceScopeStore.CreateDefault(), 40, preflight, false))
+            UiThread.Run(() =>
             {
-                DialogResult result = ShowAndRun(dialog, delegate
+                MarketplaceStartPreflightResult preflight = CreatePreflight();
+                using (var dialog = new MissingServerSelectionDialog(0, AccountMarketplaceScopeStore.CreateDefault(), 40, preflight, false))
                 {
-                    FindAll<CheckedListBox>(dialog).Single().SetItemChecked(1, true);
-                    FindButton(dialog, "선택 서버 등록").PerformClick();
-                });
+                    DialogResult result = ShowAndRun(dialog, delegate
+                    {
+                        FindAll<CheckedListBox>(dialog).Single().SetItemChecked(1, true);
+                        FindButton(dialog, "선택 서버 등록").PerformClick();
+                    });
 
-                Assert.Equal(DialogResult.OK, result);
-                Assert.Equal(MissingServerSelectionAction.RegisterSelected, dialog.SelectionAction);
-                Assert.Same(preflight.MissingServers[1], Assert.Single(dialog.SelectedServers));
-                Assert.Same(preflight.References[0], dialog.SelectedReference);
-            }
+                    Assert.Equal(DialogResult.OK, result);
+                    Assert.Equal(MissingServerSelectionAction.RegisterSelected, dialog.SelectionAction);
+                    Assert.Same(preflight.MissingServers[1], Assert.Single(dialog.SelectedServers));
+                    Assert.Same(preflight.References[0], dialog.SelectedReference);
+                }
+            });
         }
 
         [Fact]
         public void MissingServerDialogCanStartExistingListingsOnly()
         {
-            using (var dialog = new MissingServerSelectionDialog(0, AccountMarketplaceScopeStore.CreateDefault(), 40, CreatePreflight(), true))
+            UiThread.Run(() =>
             {
-                DialogResult result = ShowAndRun(dialog, delegate
+                using (var dialog = new MissingServerSelectionDialog(0, AccountMarketplaceScopeStore.CreateDefault(), 40, CreatePreflight(), true))
                 {
-                    FindAll<CheckedListBox>(dialog).Single().SetItemChecked(0, true);
-                    FindButton(dialog, "기존 글만 시작").PerformClick();
-                });
+                    DialogResult result = ShowAndRun(dialog, delegate
+                    {
+                        FindAll<CheckedListBox>(dialog).Single().SetItemChecked(0, true);
+                        FindButton(dialog, "기존 글만 시작").PerformClick();
+                    });
 
-                Assert.Equal(DialogResult.OK, result);
-                Assert.Equal(MissingServerSelectionAction.StartExistingOnly, dialog.SelectionAction);
-                Assert.Empty(dialog.SelectedServers);
-            }
+                    Assert.Equal(DialogResult.OK, result);
+                    Assert.Equal(MissingServerSelectionAction.StartExistingOnly, dialog.SelectionAction);
+                    Assert.Empty(dialog.SelectedServers);
+                }
+            });
         }
 
         /// <summary>

@@ -17,29 +17,32 @@ namespace ItemManiaAutoRelist.Tests
         [Fact]
         public void LoginDialogRefusesToSignInWhileTheServerIsUnconfigured()
         {
-            string unused = TestStorage.Home;
-            Assert.False(ProductAuthSettings.IsConfigured);
-            using (var dialog = new ProductLoginDialog(new FirebaseProductAuthClient()))
+            UiThread.Run(() =>
             {
-                dialog.Show();
-                for (int pass = 0; pass < 5; pass++) Application.DoEvents();
-                Control[] controls = Descendants(dialog).ToArray();
-                Label status = controls.OfType<Label>().Single(label => label.Text == "로그인 서버 설정이 아직 완료되지 않았습니다.");
-                Assert.False(controls.OfType<Button>().Single(button => button.Text == "로그인").Enabled);
-                Assert.False(controls.OfType<Button>().Single(button => button.Text == "이용권 구매").Enabled);
+                string unused = TestStorage.Home;
+                Assert.False(ProductAuthSettings.IsConfigured);
+                using (var dialog = new ProductLoginDialog(new FirebaseProductAuthClient()))
+                {
+                    dialog.Show();
+                    for (int pass = 0; pass < 5; pass++) Application.DoEvents();
+                    Control[] controls = Descendants(dialog).ToArray();
+                    Label status = controls.OfType<Label>().Single(label => label.Text == "로그인 서버 설정이 아직 완료되지 않았습니다.");
+                    Assert.False(controls.OfType<Button>().Single(button => button.Text == "로그인").Enabled);
+                    Assert.False(controls.OfType<Button>().Single(button => button.Text == "이용권 구매").Enabled);
 
-                // The button is disabled, so the sign-in it would start is run directly.
-                RunLogin(dialog);
-                Assert.Equal("이메일과 비밀번호를 모두 입력해 주세요.", status.Text);
+                    // The button is disabled, so the sign-in it would start is run directly.
+                    RunLogin(dialog);
+                    Assert.Equal("이메일과 비밀번호를 모두 입력해 주세요.", status.Text);
 
-                TextBox password = controls.OfType<TextBox>().Single(box => box.UseSystemPasswordChar);
-                controls.OfType<TextBox>().Single(box => !box.UseSystemPasswordChar).Text = "buyer@example.com";
-                password.Text = "temporary-password";
-                RunLogin(dialog);
-                Assert.Equal("프로그램 로그인 서버가 아직 연결되지 않았습니다.", status.Text);
-                Assert.Null(dialog.Session);
-                Assert.Equal("", password.Text);
-            }
+                    TextBox password = controls.OfType<TextBox>().Single(box => box.UseSystemPasswordChar);
+                    controls.OfType<TextBox>().Single(box => !box.UseSystemPasswordChar).Text = "buyer@example.com";
+                    password.Text = "temporary-password";
+                    RunLogin(dialog);
+                    Assert.Equal("프로그램 로그인 서버가 아직 연결되지 않았습니다.", status.Text);
+                    Assert.Null(dialog.Session);
+                    Assert.Equal("", password.Text);
+                }
+            });
         }
 
         [Fact]

@@ -145,37 +145,40 @@ namespace ItemManiaAutoRelist.Tests
         [Fact]
         public void PurchaseDialogOrderStaysPendingUntilThePaymentIsConfirmed()
         {
-            TestStorage.InitializeNewUser();
-            ProductAuthSession session = NewSession();
-            // This test pumps the dialog's messages itself and never awaits, since the dialog's
-            // continuations run on this thread.
-            Run(_service.LoadCatalogAsync(Catalog));
-            using (ProductPurchaseDialog dialog = ProductPurchaseDialog.CreateRenewal(session))
+            UiThread.Run(() =>
             {
-                dialog.Show();
-                Control[] controls = Descendants(dialog).ToArray();
-                Button order = controls.OfType<Button>().Single(button => button.Text == "이용권 연장 주문 만들기");
-                Button check = controls.OfType<Button>().Single(button => button.Text == "입금 확인");
-                PumpUntil(() => order.Enabled);
-                // The billing-name box sits on the row of its "입금자명" label.
-                Label billingLabel = controls.OfType<Label>().Single(label => label.Text == "입금자명");
-                controls.OfType<TextBox>().Single(box => box.Parent == billingLabel.Parent && box.Top == billingLabel.Top).Text = "홍길동";
-                order.PerformClick();
-                Label orderLabel = null;
-                PumpUntil(() => (orderLabel = controls.OfType<Label>()
-                    .FirstOrDefault(label => label.Text.Contains("주문번호: ORD-"))) != null && check.Enabled);
-                // The renewal starts at the licence's 3 accounts on the first plan: 15,000 + 2 × 5,000.
-                Assert.Contains("입금 금액: 25,000원", orderLabel.Text);
-                Assert.Contains("입금자명: 홍길동", orderLabel.Text);
-                string orderId = orderLabel.Text.Split(new[] { "주문번호: " }, StringSplitOptions.None)[1].Split('\r')[0];
+                TestStorage.InitializeNewUser();
+                ProductAuthSession session = NewSession();
+                // This test pumps the dialog's messages itself and never awaits, since the dialog's
+                // continuations run on this thread.
+                Run(_service.LoadCatalogAsync(Catalog));
+                using (ProductPurchaseDialog dialog = ProductPurchaseDialog.CreateRenewal(session))
+                {
+                    dialog.Show();
+                    Control[] controls = Descendants(dialog).ToArray();
+                    Button order = controls.OfType<Button>().Single(button => button.Text == "이용권 연장 주문 만들기");
+                    Button check = controls.OfType<Button>().Single(button => button.Text == "입금 확인");
+                    PumpUntil(() => order.Enabled);
+                    // The billing-name box sits on the row of its "입금자명" label.
+                    Label billingLabel = controls.OfType<Label>().Single(label => label.Text == "입금자명");
+                    controls.OfType<TextBox>().Single(box => box.Parent == billingLabel.Parent && box.Top == billingLabel.Top).Text = "홍길동";
+                    order.PerformClick();
+                    Label orderLabel = null;
+                    PumpUntil(() => (orderLabel = controls.OfType<Label>()
+                        .FirstOrDefault(label => label.Text.Contains("주문번호: ORD-"))) != null && check.Enabled);
+                    // The renewal starts at the licence's 3 accounts on the first plan: 15,000 + 2 × 5,000.
+                    Assert.Contains("입금 금액: 25,000원", orderLabel.Text);
+                    Assert.Contains("입금자명: 홍길동", orderLabel.Text);
+                    string orderId = orderLabel.Text.Split(new[] { "주문번호: " }, StringSplitOptions.None)[1].Split('\r')[0];
 
-                check.PerformClick();
-                PumpUntil(() => controls.OfType<Label>().Any(label => label.Text == "아직 입금 확인 전입니다. 잠시 후 다시 자동 확인합니다."));
+                    check.PerformClick();
+                    PumpUntil(() => controls.OfType<Label>().Any(label => label.Text == "아직 입금 확인 전입니다. 잠시 후 다시 자동 확인합니다."));
 
-                Run(_service.MarkPaidAsync(orderId));
-                check.PerformClick();
-                PumpUntil(() => dialog.DialogResult == DialogResult.OK);
-            }
+                    Run(_service.MarkPaidAsync(orderId));
+                    check.PerformClick();
+                    PumpUntil(() => dialog.DialogResult == DialogResult.OK);
+                }
+            });
         }
 
         [Fact]

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -34,11 +33,10 @@ namespace ItemManiaAutoRelist.Tests
         [Fact]
         public void StartShowsTheLoginWindowAndEndsWhenItIsClosed()
         {
-            string unused = TestStorage.Home;
-            int exitCode = -1;
-            string loginText = null;
-            var thread = new Thread(() =>
+            UiThread.Run(() =>
             {
+                string unused = TestStorage.Home;
+                string loginText = null;
                 var timer = new System.Windows.Forms.Timer { Interval = 200 };
                 timer.Tick += delegate
                 {
@@ -49,15 +47,12 @@ namespace ItemManiaAutoRelist.Tests
                     login.Close();
                 };
                 timer.Start();
-                exitCode = Program.Main(new string[0]);
+                int exitCode = Program.Main(new string[0]);
                 timer.Dispose();
+                Assert.Equal(0, exitCode);
+                Assert.Contains("로그인 서버 설정이 아직 완료되지 않았습니다.", loginText);
+                Assert.Empty(Application.OpenForms.OfType<MainForm>());
             });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(60000));
-            Assert.Equal(0, exitCode);
-            Assert.Contains("로그인 서버 설정이 아직 완료되지 않았습니다.", loginText);
-            Assert.Empty(Application.OpenForms.OfType<MainForm>());
         }
 
         private static System.Collections.Generic.IEnumerable<Control> Descendants(Control root)

@@ -41,126 +41,138 @@ namespace ItemManiaAutoRelist.Tests
         [Fact]
         public void AlertCenterStoresNormalizedMessages()
         {
-            using (var alerts = new AlertCenterListControl())
+            UiThread.Run(() =>
             {
-                alerts.AddNotification("[10:30:15] [계정 1] 겔마로스 일부 서버\r\n재등록 실패", DashboardNotificationKind.Warning, new DateTime(2026, 1, 2, 3, 4, 5));
-                DashboardNotificationSnapshot entry = alerts.GetSnapshot(40).Single();
-                Assert.Equal("겔마로스 일부 서버 재등록 실패", entry.Message);
-                Assert.Equal(DashboardNotificationKind.Warning, entry.Kind);
-            }
+                using (var alerts = new AlertCenterListControl())
+                {
+                    alerts.AddNotification("[10:30:15] [계정 1] 겔마로스 일부 서버\r\n재등록 실패", DashboardNotificationKind.Warning, new DateTime(2026, 1, 2, 3, 4, 5));
+                    DashboardNotificationSnapshot entry = alerts.GetSnapshot(40).Single();
+                    Assert.Equal("겔마로스 일부 서버 재등록 실패", entry.Message);
+                    Assert.Equal(DashboardNotificationKind.Warning, entry.Kind);
+                }
+            });
         }
 
         [Fact]
         public void LogBoxKeepsOnlyTheNewestTextFromALineStart()
         {
-            using (var logBox = new TextBox { Multiline = true })
+            UiThread.Run(() =>
             {
-                for (int index = 0; index < 40; index++)
+                using (var logBox = new TextBox { Multiline = true })
                 {
-                    LogTextBoxViewport.AppendLine(logBox, "line " + index.ToString("00"), 200, 125);
+                    for (int index = 0; index < 40; index++)
+                    {
+                        LogTextBoxViewport.AppendLine(logBox, "line " + index.ToString("00"), 200, 125);
+                    }
+                    Assert.True(logBox.TextLength <= 200);
+                    Assert.StartsWith("line ", logBox.Text);
+                    Assert.EndsWith("line 39" + Environment.NewLine, logBox.Text);
                 }
-                Assert.True(logBox.TextLength <= 200);
-                Assert.StartsWith("line ", logBox.Text);
-                Assert.EndsWith("line 39" + Environment.NewLine, logBox.Text);
-            }
+            });
         }
 
         [Fact]
         public void LogBoxFollowsTheNewestLineOnlyWhileTheReaderIsThere()
         {
-            using (var form = new Form { ClientSize = new Size(300, 120), StartPosition = FormStartPosition.Manual, Location = new Point(0, 0) })
+            UiThread.Run(() =>
             {
-                var logBox = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
-                form.Controls.Add(logBox);
-                form.Show();
-                for (int index = 0; index < 60; index++)
+                using (var form = new Form { ClientSize = new Size(300, 120), StartPosition = FormStartPosition.Manual, Location = new Point(0, 0) })
                 {
-                    LogTextBoxViewport.AppendLine(logBox, "line " + index.ToString("00"), 250000, 180000);
+                    var logBox = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
+                    form.Controls.Add(logBox);
+                    form.Show();
+                    for (int index = 0; index < 60; index++)
+                    {
+                        LogTextBoxViewport.AppendLine(logBox, "line " + index.ToString("00"), 250000, 180000);
+                        Application.DoEvents();
+                    }
+                    Assert.Equal(logBox.TextLength, logBox.SelectionStart);
+
+                    // The reader goes back to an older line: a new line leaves the view there.
+                    logBox.Select(9, 0);
+                    logBox.ScrollToCaret();
                     Application.DoEvents();
+                    LogTextBoxViewport.AppendLine(logBox, "line 60", 250000, 180000);
+                    Assert.EndsWith("line 60" + Environment.NewLine, logBox.Text);
+                    Assert.Equal(9, logBox.SelectionStart);
+
+                    // Auto-scroll switched back on jumps to the newest line, which is then followed.
+                    LogTextBoxViewport.FollowLatest(logBox);
+                    Application.DoEvents();
+                    LogTextBoxViewport.AppendLine(logBox, "line 61", 250000, 180000);
+                    Assert.Equal(logBox.TextLength, logBox.SelectionStart);
+
+                    // With auto-scroll off the view stays put even at the newest line.
+                    int lengthBefore = logBox.TextLength;
+                    LogTextBoxViewport.AppendLine(logBox, "line 62", 250000, 180000, false);
+                    Assert.Equal(lengthBefore, logBox.SelectionStart);
+                    form.Close();
                 }
-                Assert.Equal(logBox.TextLength, logBox.SelectionStart);
-
-                // The reader goes back to an older line: a new line leaves the view there.
-                logBox.Select(9, 0);
-                logBox.ScrollToCaret();
-                Application.DoEvents();
-                LogTextBoxViewport.AppendLine(logBox, "line 60", 250000, 180000);
-                Assert.EndsWith("line 60" + Environment.NewLine, logBox.Text);
-                Assert.Equal(9, logBox.SelectionStart);
-
-                // Auto-scroll switched back on jumps to the newest line, which is then followed.
-                LogTextBoxViewport.FollowLatest(logBox);
-                Application.DoEvents();
-                LogTextBoxViewport.AppendLine(logBox, "line 61", 250000, 180000);
-                Assert.Equal(logBox.TextLength, logBox.SelectionStart);
-
-                // With auto-scroll off the view stays put even at the newest line.
-                int lengthBefore = logBox.TextLength;
-                LogTextBoxViewport.AppendLine(logBox, "line 62", 250000, 180000, false);
-                Assert.Equal(lengthBefore, logBox.SelectionStart);
-                form.Close();
-            }
+            });
         }
 
         [Fact]
         public void CredentialDialogRefusesAnEmptyPasswordAndReturnsWhatWasTyped()
         {
-            int refusals = 0;
-            int step = 0;
-            bool openAfterRefusal = false;
-            using (var dialog = new AccountCredentialDialog(0, null))
-            using (var driver = new Timer { Interval = 100 })
-            using (var messageBoxCloser = new Timer { Interval = 50 })
+            UiThread.Run(() =>
             {
-                TextBox[] boxes = dialog.Controls.OfType<TextBox>().ToArray();
-                Button save = (Button)dialog.AcceptButton;
-                // The refusal is a message box; it is closed as soon as it opens.
-                messageBoxCloser.Tick += delegate
+                int refusals = 0;
+                int step = 0;
+                bool openAfterRefusal = false;
+                using (var dialog = new AccountCredentialDialog(0, null))
+                using (var driver = new Timer { Interval = 100 })
+                using (var messageBoxCloser = new Timer { Interval = 50 })
                 {
-                    foreach (Form open in Application.OpenForms.Cast<Form>().ToArray())
+                    TextBox[] boxes = dialog.Controls.OfType<TextBox>().ToArray();
+                    Button save = (Button)dialog.AcceptButton;
+                    // The refusal is a message box; it is closed as soon as it opens.
+                    messageBoxCloser.Tick += delegate
                     {
-                        if (open != dialog && open.Visible)
+                        foreach (Form open in Application.OpenForms.Cast<Form>().ToArray())
                         {
-                            refusals++;
-                            open.Close();
+                            if (open != dialog && open.Visible)
+                            {
+                                refusals++;
+                                open.Close();
+                            }
                         }
-                    }
-                };
-                driver.Tick += delegate
-                {
-                    step++;
-                    if (step == 1)
+                    };
+                    driver.Tick += delegate
                     {
-                        boxes[0].Text = "  buyer01  ";
-                        boxes[1].Text = "";
-                        save.PerformClick();
-                    }
-                    else if (step == 2)
+                        step++;
+                        if (step == 1)
+                        {
+                            boxes[0].Text = "  buyer01  ";
+                            boxes[1].Text = "";
+                            save.PerformClick();
+                        }
+                        else if (step == 2)
+                        {
+                            openAfterRefusal = dialog.Visible;
+                            boxes[1].Text = " secret ";
+                            save.PerformClick();
+                        }
+                        else if (step > 50)
+                        {
+                            dialog.Close();
+                        }
+                    };
+                    dialog.Shown += delegate
                     {
-                        openAfterRefusal = dialog.Visible;
-                        boxes[1].Text = " secret ";
-                        save.PerformClick();
-                    }
-                    else if (step > 50)
-                    {
-                        dialog.Close();
-                    }
-                };
-                dialog.Shown += delegate
-                {
-                    driver.Start();
-                    messageBoxCloser.Start();
-                };
+                        driver.Start();
+                        messageBoxCloser.Start();
+                    };
 
-                DialogResult result = dialog.ShowDialog();
+                    DialogResult result = dialog.ShowDialog();
 
-                Assert.Equal(DialogResult.OK, result);
-                Assert.Equal(1, refusals);
-                Assert.True(openAfterRefusal);
-                Assert.Equal("buyer01", dialog.UserId);
-                Assert.Equal(" secret ", dialog.Password);
-                Assert.False(dialog.DeleteRequested);
-            }
+                    Assert.Equal(DialogResult.OK, result);
+                    Assert.Equal(1, refusals);
+                    Assert.True(openAfterRefusal);
+                    Assert.Equal("buyer01", dialog.UserId);
+                    Assert.Equal(" secret ", dialog.Password);
+                    Assert.False(dialog.DeleteRequested);
+                }
+            });
         }
     }
 }
