@@ -18,63 +18,10 @@ namespace ItemManiaAutoRelist
         internal AutoPremiumRegistrationHistoryDialog(int accountIndex)
         {
             _accountIndex = accountIndex;
-            Text = "계정 " + (accountIndex + 1) + " 프리미엄 자동등록 기록";
-            UiLayoutHelper.ApplyApplicationIcon(this);
-            StartPosition = FormStartPosition.CenterParent;
-            FormBorderStyle = FormBorderStyle.Sizable;
-            MinimizeBox = true;
-            MaximizeBox = true;
-            ShowInTaskbar = false;
-            MinimumSize = new Size(680, 420);
-            Size = new Size(900, 560);
-            Font = new Font("Malgun Gothic", 9.5F);
-            BackColor = Color.FromArgb(246, 248, 252);
-
-            var root = new TableLayoutPanel
-            {
-                Dock = DockStyle.Fill,
-                Padding = new Padding(16),
-                ColumnCount = 1,
-                RowCount = 3
-            };
-            root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-            root.RowStyles.Add(new RowStyle(SizeType.Absolute, 52F));
-            root.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
-            root.RowStyles.Add(new RowStyle(SizeType.Absolute, 48F));
-            Controls.Add(root);
-
-            var header = new Panel { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 0, 6) };
-            header.Controls.Add(new Label
-            {
-                AutoSize = true,
-                Location = new Point(0, 0),
-                Text = "♢  프리미엄 자동등록 기록",
-                Font = new Font("Malgun Gothic", 13F, FontStyle.Bold),
-                ForeColor = Color.FromArgb(53, 79, 144)
-            });
-            _summaryLabel = new Label
-            {
-                AutoSize = false,
-                Location = new Point(2, 28),
-                Size = new Size(820, 20),
-                Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
-                ForeColor = Color.FromArgb(80, 91, 110),
-                AutoEllipsis = true
-            };
-            header.Controls.Add(_summaryLabel);
-            root.Controls.Add(header, 0, 0);
-
-            _list = new BufferedListView
-            {
-                Dock = DockStyle.Fill,
-                View = View.Details,
-                FullRowSelect = true,
-                GridLines = true,
-                HideSelection = false,
-                ShowItemToolTips = true,
-                HeaderStyle = ColumnHeaderStyle.Nonclickable,
-                Margin = new Padding(0, 0, 0, 6)
-            };
+            TableLayoutPanel root = RecordDialogLayout.CreateRoot(
+                this, "계정 " + (accountIndex + 1) + " 프리미엄 자동등록 기록", new Size(900, 560), new Size(680, 420));
+            _summaryLabel = RecordDialogLayout.AddHeader(root, "♢  프리미엄 자동등록 기록");
+            _list = RecordDialogLayout.CreateList();
             _list.Columns.Add("등록 시각", 150, HorizontalAlignment.Left);
             _list.Columns.Add("시간", 60, HorizontalAlignment.Right);
             _list.Columns.Add("게임", 100, HorizontalAlignment.Left);
@@ -83,25 +30,12 @@ namespace ItemManiaAutoRelist
             _list.Columns.Add("제목", 230, HorizontalAlignment.Left);
             root.Controls.Add(_list, 0, 1);
 
-            var buttons = new FlowLayoutPanel
-            {
-                Dock = DockStyle.Fill,
-                FlowDirection = FlowDirection.RightToLeft,
-                WrapContents = false,
-                Margin = Padding.Empty,
-                Padding = new Padding(0, 6, 0, 0)
-            };
             var closeButton = new Button { Text = "닫기", Size = new Size(100, 34) };
-            closeButton.Click += delegate { Close(); };
             var refreshButton = new Button { Text = "새로고침", Size = new Size(110, 34) };
             refreshButton.Click += delegate { RefreshEntries(); };
-            buttons.Controls.Add(closeButton);
-            buttons.Controls.Add(refreshButton);
-            root.Controls.Add(buttons, 0, 2);
-            CancelButton = closeButton;
+            RecordDialogLayout.AddButtons(this, root, closeButton, refreshButton);
 
             RefreshEntries();
-            Shown += delegate { UiLayoutHelper.NormalizeButtons(this); };
         }
 
         internal void RefreshEntries()
