@@ -600,7 +600,8 @@ namespace ItemManiaAutoRelist
 
         /// <summary>
         /// Runs the visible-premium check when its schedule is due; the next check is scheduled
-        /// from the end of this one, also when it throws.
+        /// from the end of this one, also when it throws. A missing premium awaiting its second
+        /// look 20 seconds after first detection is checked again at that mark.
         /// </summary>
         private async Task TryRunAutoPremiumBoundaryCheckAsync(CancellationToken token)
         {
@@ -614,7 +615,9 @@ namespace ItemManiaAutoRelist
             }
             finally
             {
-                _nextAutoPremiumCheckUtc = AutoPremiumCheckPolicy.CalculateNextCheckUtc(DateTime.UtcNow);
+                _nextAutoPremiumCheckUtc = _autoPremiumMissingFirstDetectedUtc != DateTime.MinValue
+                    ? _autoPremiumMissingFirstDetectedUtc.AddSeconds(20)
+                    : AutoPremiumCheckPolicy.CalculateNextCheckUtc(DateTime.UtcNow);
             }
         }
 
@@ -870,6 +873,7 @@ namespace ItemManiaAutoRelist
             using (var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(2)))
             {
                 CancellationToken token = timeout.Token;
+                bool restoredForClick = false;
                 client.DialogOpened += dialogHandler;
                 try
                 {
@@ -907,6 +911,9 @@ namespace ItemManiaAutoRelist
                     }
                     string startHref = await client.EvaluateStringAsync("String(location.href)", token);
                     client.AutoAcceptDialogs = true;
+                    // A minimized background window takes no input, so it is shown for the click
+                    // and minimized again afterwards.
+                    restoredForClick = _config.BackgroundMode && await client.SetWindowVisibilityAsync(true, token);
                     string click = await client.ClickElementPhysicallyAsync(
                         "(function(){var area=document.querySelector('form textarea');var form=area?area.form:null;if(!form)return null;" +
                         "var controls=form.querySelectorAll('button,a,input[type=button],input[type=submit],input[type=image]');" +
@@ -962,6 +969,7 @@ namespace ItemManiaAutoRelist
                 {
                     client.AutoAcceptDialogs = false;
                     client.DialogOpened -= dialogHandler;
+                    if (restoredForClick) await client.SetWindowVisibilityAsync(false, CancellationToken.None);
                 }
             }
         }

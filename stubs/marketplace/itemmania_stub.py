@@ -1049,7 +1049,6 @@ document.querySelector('#editor input[type="file"]').addEventListener('change', 
       var empty = editorRoot.textContent.trim() === '' && !editorRoot.querySelector('img');
       if (empty) editorRoot.innerHTML = '';
       editorRoot.insertBefore(paragraph, editorRoot.firstChild);
-      event.target.value = '';
       syncEditor();
     });
 });
