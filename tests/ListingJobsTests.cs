@@ -144,9 +144,16 @@ namespace ItemManiaAutoRelist.Tests
                     new { id = OnlyListingId, server_code = "1001", title = "카이시넬 기타 물품 팝니다", character = "판매캐릭A", price = "50000", body = "<p>원본 본문</p>" }
                 }
             });
+            // The wait before the next round shrinks towards the end of the hour, so the hour's
+            // last minutes are waited out.
+            DateTime now = DateTime.UtcNow;
+            if (now.Minute >= 56) System.Threading.Thread.Sleep(TimeSpan.FromSeconds((60 - now.Minute) * 60 - now.Second + 2));
             UiThread.Run(() =>
             {
-                using (var window = LoggedInWindow.Open(withPhoto: true, title: SavedTitle, character: SavedCharacter))
+                // Two relists an hour leave a wait after the first round long enough (60 seconds or
+                // more) for the engine to back up the listing's template, and one relist for the
+                // run started by hand.
+                using (var window = LoggedInWindow.Open(withPhoto: true, title: SavedTitle, character: SavedCharacter, hourlyTarget: 2))
                 {
                     window.Click("계정1 자동재등록 시작");
                     window.WaitForLog("상품 자동복구 준비 완료: 카이시넬");
@@ -286,7 +293,7 @@ namespace ItemManiaAutoRelist.Tests
                 return row != null && int.TryParse(row.SubItems[3].Text.Split('/')[0].Trim(), out count) ? count : -1;
             }
 
-            internal static LoggedInWindow Open(bool withPhoto, string title = "", string character = "")
+            internal static LoggedInWindow Open(bool withPhoto, string title = "", string character = "", int hourlyTarget = 0)
             {
                 TestStorage.InitializeNewUser();
                 BuyerRegularAccountCountStore.SaveCount(1);
@@ -295,6 +302,7 @@ namespace ItemManiaAutoRelist.Tests
                 if (withPhoto) AccountImageStore.SaveImage(0, CreatePhoto());
                 if (title.Length > 0) AccountTitleStore.SaveTitle(0, title);
                 if (character.Length > 0) AccountCharacterStore.Save(0, character);
+                if (hourlyTarget > 0) AccountHourlyTargetStore.SaveTarget(0, hourlyTarget);
                 ChromeLauncher.TerminateTrackedProcesses(config.DebugPort);
 
                 var session = new ProductAuthSession
