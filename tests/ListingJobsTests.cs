@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -11,6 +10,7 @@ using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
+using static ItemManiaAutoRelist.Tests.MainWindowDriver;
 
 namespace ItemManiaAutoRelist.Tests
 {
@@ -256,13 +256,13 @@ namespace ItemManiaAutoRelist.Tests
         /// </summary>
         private sealed class LoggedInWindow : IDisposable
         {
-            private readonly MainForm _form;
+            private readonly MainWindowDriver _window;
             private readonly Timer _dialogAnswerer = new Timer { Interval = 50 };
             private readonly int _debugPort;
 
             private LoggedInWindow(MainForm form, int debugPort)
             {
-                _form = form;
+                _window = new MainWindowDriver(form);
                 _debugPort = debugPort;
                 _dialogAnswerer.Tick += delegate { AnswerOpenDialogs(); };
                 _dialogAnswerer.Start();
@@ -274,20 +274,20 @@ namespace ItemManiaAutoRelist.Tests
             /// <summary>Texts of the message boxes answered, in order.</summary>
             internal List<string> Messages { get; } = new List<string>();
 
-            internal RelistEngine Engine => ((RelistEngine[])Field(_form, "_engines"))[0];
+            internal RelistEngine Engine => _window.Engine(0);
 
-            internal Button SettingsButton => ((AccountDashboard[])Field(_form, "_dashboards"))[0].TitleButton;
+            internal Button SettingsButton => _window.Dashboard(0).TitleButton;
 
-            internal Button ImmediateRunButton => ((AccountDashboard[])Field(_form, "_dashboards"))[0].ImmediateRunButton;
+            internal Button ImmediateRunButton => _window.Dashboard(0).ImmediateRunButton;
 
-            internal Control Dashboard => ((AccountDashboard[])Field(_form, "_dashboards"))[0].Root;
+            internal Control Dashboard => _window.Dashboard(0).Root;
 
-            internal string LogText => ((TextBox[])Field(_form, "_accountLogBoxes"))[0].Text;
+            internal string LogText => _window.AccountLog(0);
 
             /// <summary>The hour's relist count in the dashboard's row for a server, or -1.</summary>
             internal int ServerRowCount(string server)
             {
-                ListView list = ((AccountDashboard[])Field(_form, "_dashboards"))[0].ServerList;
+                ListView list = _window.Dashboard(0).ServerList;
                 ListViewItem row = list.Items.Cast<ListViewItem>().FirstOrDefault(item => item.Text == server);
                 int count;
                 return row != null && int.TryParse(row.SubItems[3].Text.Split('/')[0].Trim(), out count) ? count : -1;
@@ -305,30 +305,12 @@ namespace ItemManiaAutoRelist.Tests
                 if (hourlyTarget > 0) AccountHourlyTargetStore.SaveTarget(0, hourlyTarget);
                 ChromeLauncher.TerminateTrackedProcesses(config.DebugPort);
 
-                var session = new ProductAuthSession
-                {
-                    UserId = "buyer-user-id",
-                    Email = "buyer@example.com",
-                    IdToken = "test-id-token",
-                    RefreshToken = "test-refresh-token",
-                    License = new ProductLicenseInfo
-                    {
-                        Role = "buyer",
-                        Status = "active",
-                        DisplayName = "테스트 구매자",
-                        MaximumAccounts = 1,
-                        ExpiresAtUtc = DateTime.UtcNow.AddDays(30)
-                    }
-                };
-                var form = new MainForm(new FirebaseProductAuthClient(), session);
-                form.Show();
-                var window = new LoggedInWindow(form, config.DebugPort);
+                var window = new LoggedInWindow(OpenMainWindow("buyer", "테스트 구매자", 1), config.DebugPort);
                 try
                 {
-                    window.Pump();
                     window.Click("선택 계정 로그인");
                     window.WaitUntil(() => window.Engine.IsReadyForAutoRelist && window.FindButton("선택 계정 로그인").Enabled);
-                    window.Pump();
+                    Pump();
                     return window;
                 }
                 catch
@@ -341,14 +323,14 @@ namespace ItemManiaAutoRelist.Tests
             internal RecoveryProductSettingsDialog OpenSettingsDrawer()
             {
                 Click("계정1 설정");
-                RecoveryProductSettingsDialog drawer = Descendants(_form).OfType<RecoveryProductSettingsDialog>().Single();
+                RecoveryProductSettingsDialog drawer = Descendants(_window.Form).OfType<RecoveryProductSettingsDialog>().Single();
                 Assert.True(drawer.Visible);
                 return drawer;
             }
 
             internal void Type(RecoveryProductSettingsDialog drawer, string field, string text)
             {
-                ((TextBox)Field(drawer, field)).Text = text;
+                ((TextBox)PrivateField(drawer, field)).Text = text;
             }
 
             internal void ClickDrawerButton(RecoveryProductSettingsDialog drawer, string text)
@@ -367,7 +349,7 @@ namespace ItemManiaAutoRelist.Tests
 
             internal Button FindButton(string text)
             {
-                return Descendants(_form).OfType<Button>().First(button => button.Text == text && button.Visible);
+                return Descendants(_window.Form).OfType<Button>().First(button => button.Text == text && button.Visible);
             }
 
             internal void WaitForLog(string text)
@@ -377,24 +359,9 @@ namespace ItemManiaAutoRelist.Tests
 
             internal void WaitUntil(Func<bool> condition)
             {
-                Stopwatch waited = Stopwatch.StartNew();
-                while (!condition())
+                if (!PumpUntil(condition, TimeSpan.FromSeconds(150)))
                 {
-                    if (waited.Elapsed > TimeSpan.FromSeconds(150))
-                    {
-                        throw new TimeoutException("Timed out. Dialogs: " + string.Join(", ", Dialogs) + Environment.NewLine + LogText);
-                    }
-                    Application.DoEvents();
-                    System.Threading.Thread.Sleep(20);
-                }
-            }
-
-            internal void Pump()
-            {
-                for (int pass = 0; pass < 10; pass++)
-                {
-                    Application.DoEvents();
-                    System.Threading.Thread.Sleep(5);
+                    throw new TimeoutException("Timed out. Dialogs: " + string.Join(", ", Dialogs) + Environment.NewLine + LogText);
                 }
             }
 
@@ -402,7 +369,7 @@ namespace ItemManiaAutoRelist.Tests
             {
                 foreach (Form open in Application.OpenForms.Cast<Form>().ToArray())
                 {
-                    if (open == _form || !open.Visible || !open.Modal) continue;
+                    if (open == _window.Form || !open.Visible || !open.Modal) continue;
                     Button[] buttons = Descendants(open).OfType<Button>().ToArray();
                     Button answer = buttons.FirstOrDefault(button => IsLabel(button, "Yes", "예"))
                         ?? buttons.FirstOrDefault(button => IsLabel(button, "OK", "확인"));
@@ -432,32 +399,9 @@ namespace ItemManiaAutoRelist.Tests
                 return path;
             }
 
-            private static object Field(object owner, string name)
-            {
-                return owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-            }
-
-            private static IEnumerable<Control> Descendants(Control root)
-            {
-                foreach (Control child in root.Controls)
-                {
-                    yield return child;
-                    foreach (Control descendant in Descendants(child))
-                    {
-                        yield return descendant;
-                    }
-                }
-            }
-
             public void Dispose()
             {
-                _form.Close();
-                Stopwatch waited = Stopwatch.StartNew();
-                while (!_form.IsDisposed && waited.Elapsed < TimeSpan.FromSeconds(30))
-                {
-                    Application.DoEvents();
-                    System.Threading.Thread.Sleep(10);
-                }
+                CloseMainWindow(_window.Form, TimeSpan.FromSeconds(30));
                 _dialogAnswerer.Stop();
                 _dialogAnswerer.Dispose();
                 ChromeLauncher.TerminateTrackedProcesses(_debugPort);

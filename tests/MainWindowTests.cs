@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
+using static ItemManiaAutoRelist.Tests.MainWindowDriver;
 
 namespace ItemManiaAutoRelist.Tests
 {
@@ -36,7 +36,7 @@ namespace ItemManiaAutoRelist.Tests
                 }
                 finally
                 {
-                    CloseMainWindow(form);
+                    CloseMainWindow(form, TimeSpan.FromSeconds(15));
                 }
             });
         }
@@ -71,7 +71,7 @@ namespace ItemManiaAutoRelist.Tests
                 }
                 finally
                 {
-                    CloseMainWindow(form);
+                    CloseMainWindow(form, TimeSpan.FromSeconds(15));
                 }
             });
         }
@@ -121,7 +121,7 @@ namespace ItemManiaAutoRelist.Tests
                     finally
                     {
                         dialogCloser.Stop();
-                        CloseMainWindow(form);
+                        CloseMainWindow(form, TimeSpan.FromSeconds(15));
                     }
                 }
             });
@@ -131,66 +131,12 @@ namespace ItemManiaAutoRelist.Tests
         {
             TestStorage.InitializeNewUser();
             BuyerRegularAccountCountStore.SaveCount(listedAccounts);
-            var session = new ProductAuthSession
-            {
-                UserId = "buyer-user-id",
-                Email = "buyer@example.com",
-                IdToken = "test-id-token",
-                RefreshToken = "test-refresh-token",
-                License = new ProductLicenseInfo
-                {
-                    Role = "buyer",
-                    Status = "active",
-                    DisplayName = "테스트 구매자",
-                    MaximumAccounts = licensedAccounts,
-                    ExpiresAtUtc = DateTime.UtcNow.AddDays(30)
-                }
-            };
-            var form = new MainForm(new FirebaseProductAuthClient(), session);
-            form.Show();
-            Pump();
-            return form;
-        }
-
-        /// <summary>
-        /// Closing stops every engine in the background first, so messages are pumped until the
-        /// window has really gone.
-        /// </summary>
-        private static void CloseMainWindow(MainForm form)
-        {
-            form.Close();
-            Stopwatch waited = Stopwatch.StartNew();
-            while (!form.IsDisposed && waited.Elapsed < TimeSpan.FromSeconds(15))
-            {
-                Application.DoEvents();
-                System.Threading.Thread.Sleep(10);
-            }
-        }
-
-        private static void Pump()
-        {
-            for (int pass = 0; pass < 10; pass++)
-            {
-                Application.DoEvents();
-                System.Threading.Thread.Sleep(5);
-            }
+            return MainWindowDriver.OpenMainWindow("buyer", "테스트 구매자", licensedAccounts);
         }
 
         private static List<Control> FindByTag(Control root, string tag)
         {
             return Descendants(root).Where(control => string.Equals(control.Tag as string, tag, StringComparison.Ordinal)).ToList();
-        }
-
-        private static IEnumerable<Control> Descendants(Control root)
-        {
-            foreach (Control child in root.Controls)
-            {
-                yield return child;
-                foreach (Control descendant in Descendants(child))
-                {
-                    yield return descendant;
-                }
-            }
         }
     }
 }
