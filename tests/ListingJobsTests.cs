@@ -144,10 +144,7 @@ namespace ItemManiaAutoRelist.Tests
                     new { id = OnlyListingId, server_code = "1001", title = "카이시넬 기타 물품 팝니다", character = "판매캐릭A", price = "50000", body = "<p>원본 본문</p>" }
                 }
             });
-            // The wait before the next round shrinks towards the end of the hour, so the hour's
-            // last minutes are waited out.
-            DateTime now = DateTime.UtcNow;
-            if (now.Minute >= 56) System.Threading.Thread.Sleep(TimeSpan.FromSeconds((60 - now.Minute) * 60 - now.Second + 2));
+            WaitOutTheHoursLastMinutes();
             UiThread.Run(() =>
             {
                 // Two relists an hour leave a wait after the first round long enough (60 seconds or

@@ -158,6 +158,18 @@ namespace ItemManiaAutoRelist.Tests
             }
         }
 
+        /// <summary>
+        /// Near the end of an hour the engine spreads the hour's remaining relists over the minutes
+        /// left, and a new hour starts a round at once, so a test of relist rounds waits out the
+        /// hour's last minutes before it starts. The clock is the one the engine reads: Mono has no
+        /// "Korea Standard Time", so the engine falls back to the local clock.
+        /// </summary>
+        internal static void WaitOutTheHoursLastMinutes()
+        {
+            DateTime now = DateTime.Now;
+            if (now.Minute >= 56) Thread.Sleep(TimeSpan.FromSeconds((60 - now.Minute) * 60 - now.Second + 2));
+        }
+
         /// <summary>The accounts' Chromium profiles live outside the per-user storage, so each test starts with none.</summary>
         internal static void DeleteBrowserProfiles()
         {

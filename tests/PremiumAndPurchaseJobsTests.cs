@@ -48,6 +48,9 @@ namespace ItemManiaAutoRelist.Tests
                         {
                             Descendants(dialog).OfType<CheckBox>().Single(box => box.Text == "정상 노출 프리미엄 글이 없으면 자동 등록").Checked = true;
                             Descendants(dialog).OfType<NumericUpDown>().Single().Value = 1;
+                            // The pause (03:00 to 08:00 by default) is turned off, so the hour of the run
+                            // does not matter.
+                            Descendants(dialog).OfType<CheckBox>().Single(box => box.Text == "프리미엄 자동등록 제외 시간 사용").Checked = false;
                             Later(dialog, ButtonNamed(dialog, "저장"));
                             return true;
                         }
