@@ -74,19 +74,8 @@ namespace ItemManiaAutoRelist
                 Serializer.Serialize(document),
                 headers,
                 token).ConfigureAwait(false);
-            if (response.StatusCode == 401)
-            {
-                throw new ProductAuthException("프로그램 로그인 세션이 만료되어 로그인 정보를 서버에 저장하지 못했습니다.", false, false);
-            }
-            if (response.StatusCode == 403)
-            {
-                throw new ProductAuthException("서버 정책에서 이 계정의 로그인 정보 저장을 허용하지 않았습니다. 이용권의 사용 가능 계정 수를 확인해 주세요.", true, false);
-            }
-            if (response.StatusCode < 200 || response.StatusCode >= 300)
-            {
-                throw new ProductAuthException("로그인 정보를 서버에 저장하지 못했습니다. (HTTP " +
-                    response.StatusCode.ToString(CultureInfo.InvariantCulture) + ")", false, false);
-            }
+            EnsureSuccess(response, "로그인 정보를 서버에 저장하지 못했습니다",
+                "서버 정책에서 이 계정의 로그인 정보 저장을 허용하지 않았습니다. 이용권의 사용 가능 계정 수를 확인해 주세요.");
 
             // The answer is the stored document. The login is kept only if the server holds
             // exactly what was sent.
@@ -98,6 +87,70 @@ namespace ItemManiaAutoRelist
                 throw new ProductAuthException("서버에 저장된 로그인 정보를 확인하지 못했습니다.", false, false);
             }
             AccountCredentialStore.Save(AccountConfig.GetRegularCredentialIndex(accountIndex), normalizedUserId, password);
+        }
+
+        /// <summary>
+        /// Reads the stored document: "account_N" becomes regular account index N - 1. A user with no
+        /// document yet (404) has no stored logins.
+        /// </summary>
+        internal async Task<Dictionary<int, AccountCredential>> LoadAsync(ProductAuthSession session,
+            CancellationToken token = default(CancellationToken))
+        {
+            if (session == null || string.IsNullOrWhiteSpace(session.UserId) || string.IsNullOrWhiteSpace(session.IdToken))
+            {
+                throw new ProductAuthException("로그인 정보를 서버에서 불러오는 데 필요한 프로그램 로그인 세션이 없습니다.", false, false);
+            }
+            var headers = new Dictionary<string, string> { ["Authorization"] = "Bearer " + session.IdToken };
+            var response = await FirebaseProductAuthClient.SendAsync(
+                BuildDocumentUrl(session.UserId), "GET", null, null, headers, token).ConfigureAwait(false);
+            var credentials = new Dictionary<int, AccountCredential>();
+            if (response.StatusCode == 404)
+            {
+                return credentials;
+            }
+            EnsureSuccess(response, "로그인 정보를 서버에서 불러오지 못했습니다",
+                "서버 정책에서 이 사용자의 로그인 정보 읽기를 허용하지 않았습니다.");
+
+            var root = Serializer.Deserialize<Dictionary<string, object>>(response.Body ?? "") ?? new Dictionary<string, object>();
+            var fields = GetDictionary(root, "fields") ?? new Dictionary<string, object>();
+            foreach (string fieldName in fields.Keys)
+            {
+                int accountNumber;
+                if (!fieldName.StartsWith("account_", StringComparison.Ordinal) ||
+                    !int.TryParse(fieldName.Substring("account_".Length), NumberStyles.None, CultureInfo.InvariantCulture, out accountNumber) ||
+                    accountNumber < 1)
+                {
+                    continue;
+                }
+                var stored = GetDictionary(GetDictionary(GetDictionary(fields, fieldName), "mapValue"), "fields");
+                credentials[accountNumber - 1] = new AccountCredential
+                {
+                    UserId = GetString(GetDictionary(stored, "userId"), "stringValue"),
+                    Password = GetString(GetDictionary(stored, "password"), "stringValue")
+                };
+            }
+            return credentials;
+        }
+
+        /// <summary>
+        /// An expired session (401), a refusal by the server's rules (403) and any other failure
+        /// each throw with the action that failed.
+        /// </summary>
+        private static void EnsureSuccess(ProductHttpResponse response, string failedAction, string refusedMessage)
+        {
+            if (response.StatusCode == 401)
+            {
+                throw new ProductAuthException("프로그램 로그인 세션이 만료되어 " + failedAction + ".", false, false);
+            }
+            if (response.StatusCode == 403)
+            {
+                throw new ProductAuthException(refusedMessage, true, false);
+            }
+            if (response.StatusCode < 200 || response.StatusCode >= 300)
+            {
+                throw new ProductAuthException(failedAction + ". (HTTP " +
+                    response.StatusCode.ToString(CultureInfo.InvariantCulture) + ")", false, false);
+            }
         }
 
         /// <summary>

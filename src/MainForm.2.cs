@@ -925,11 +925,12 @@ namespace ItemManiaAutoRelist
 
             Shown += async delegate
             {
+                await LoadMarketplaceCredentialsFromServerAsync();
+                for (int dashboardIndex = 0; dashboardIndex < _dashboards.Length; dashboardIndex++) RefreshCredentialButton(dashboardIndex);
                 await SyncMarketplaceCredentialsToServerAsync();
             };
             Shown += delegate
             {
-                for (int dashboardIndex = 0; dashboardIndex < _dashboards.Length; dashboardIndex++) RefreshCredentialButton(dashboardIndex);
                 // BeginInvoke defers the layout pass until after Shown returns and the window has
                 // its real size. IsDisposed is checked because the form may close before the
                 // posted call runs.

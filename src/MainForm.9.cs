@@ -210,6 +210,38 @@ namespace ItemManiaAutoRelist
                 _premiumInquiryProfileSwitchLock.Release();
             }
         }
+        /// <summary>
+        /// Puts the logins stored on the server in memory for this session. A regular account that
+        /// still has none takes the login an older version left on disk, and the file goes; the sync
+        /// that follows stores it on the server. A failed load keeps what memory holds.
+        /// </summary>
+        private async Task LoadMarketplaceCredentialsFromServerAsync()
+        {
+            try
+            {
+                using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15)))
+                {
+                    AccountCredentialStore.ReplaceRegularCredentials(
+                        await _marketplaceCredentialClient.LoadAsync(_productAuthSession, timeout.Token));
+                }
+                for (int index = 0; index < _engines.Length; index++)
+                {
+                    int credentialIndex = AccountConfig.GetRegularCredentialIndex(index);
+                    AccountCredential legacy = AccountCredentialStore.Exists(credentialIndex)
+                        ? null
+                        : AccountCredentialStore.LoadLegacyRegularFile(credentialIndex);
+                    if (legacy == null) continue;
+                    AccountCredentialStore.Save(credentialIndex, legacy.UserId, legacy.Password);
+                    legacy.Clear();
+                    AccountCredentialStore.DeleteLegacyRegularFile(credentialIndex);
+                }
+            }
+            catch (Exception ex)
+            {
+                AppendLog("저장된 로그인 정보를 불러오지 못했습니다: " + ex.Message);
+            }
+        }
+
         private async Task SyncMarketplaceCredentialsToServerAsync()
         {
             int synchronized = 0;

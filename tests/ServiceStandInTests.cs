@@ -143,6 +143,41 @@ namespace ItemManiaAutoRelist.Tests
         }
 
         [Fact]
+        public void MarketplaceLoginSavedThroughTheWindowComesBackInTheNextWindow()
+        {
+            UiThread.Run(() =>
+            {
+                TestStorage.InitializeNewUser();
+                MainWindowDriver window = MainWindowDriver.Open("buyer", 1, 1);
+                using (var filler = new System.Windows.Forms.Timer { Interval = 100 })
+                {
+                    // The credential button's dialog is filled in and saved as the user does.
+                    filler.Tick += delegate
+                    {
+                        AccountCredentialDialog dialog = Application.OpenForms.OfType<AccountCredentialDialog>().FirstOrDefault(open => open.Visible);
+                        if (dialog == null) return;
+                        filler.Stop();
+                        TextBox[] boxes = dialog.Controls.OfType<TextBox>().ToArray();
+                        boxes[0].Text = "seller-kept";
+                        boxes[1].Text = "kept password";
+                        ((Button)dialog.AcceptButton).PerformClick();
+                    };
+                    filler.Start();
+                    window.Click(window.Dashboard(0).CredentialButton);
+                }
+                PumpUntil(() => window.Dashboard(0).CredentialButton.Text == "로그인 설정됨");
+                window.Close();
+                // A new start holds no login in memory.
+                AccountCredentialStore.Delete(AccountConfig.GetRegularCredentialIndex(0));
+
+                window = MainWindowDriver.Open("buyer", 1, 1);
+                PumpUntil(() => window.Dashboard(0).CredentialButton.Text == "로그인 설정됨");
+                Assert.Equal("계정1  seller-kept", window.Dashboard(0).HeaderTitle.Text);
+                window.Close();
+            });
+        }
+
+        [Fact]
         public void PurchaseDialogOrderStaysPendingUntilThePaymentIsConfirmed()
         {
             UiThread.Run(() =>
