@@ -25,7 +25,7 @@ namespace ItemManiaAutoRelist
         internal string StateFileName = "";
         internal bool InquiryOnlyProfile;
         internal bool BackgroundMode = true;
-        internal bool HighPerformanceMode;
+        internal bool HighPerformanceMode = true;
         internal bool VpnEnabled;
         internal string VpnProvider = VpnProviderSettings.Proton;
         internal bool OtherListingReviewEnabled;
@@ -61,7 +61,7 @@ namespace ItemManiaAutoRelist
                 StateFileName = "state-inquiry-profile-" + (normalizedSlot + 1) + ".json",
                 InquiryOnlyProfile = true,
                 BackgroundMode = PremiumInquiryProfileSettingsStore.GetBackgroundMode(),
-                OtherListingReviewEnabled = true
+                OtherListingReviewEnabled = AccountOtherListingReviewSettingsStore.GetEnabled(PremiumInquiryProfileIndex)
             };
         }
 

@@ -80,12 +80,15 @@ namespace ItemManiaAutoRelist
         }
 
         /// <summary>
-        /// Replaces the text with the latest counts and time, for example "구매신청 2건 → 3건".
+        /// Replaces the text with the latest counts and time, for example "구매신청 2건 → 3건". Unknown
+        /// counts (-1, as a detection by trade number reports them) leave the count line empty.
         /// </summary>
         internal void UpdateAlert(string accountName, int previousCount, int currentCount)
         {
             _messageLabel.Text = (string.IsNullOrWhiteSpace(accountName) ? "계정" : accountName.Trim()) + "에서\r\n구매신청이 들어왔습니다.";
-            _countLabel.Text = "구매신청 " + Math.Max(0, previousCount) + "건 → " + Math.Max(0, currentCount) + "건";
+            _countLabel.Text = previousCount < 0 || currentCount < 0
+                ? ""
+                : "구매신청 " + previousCount + "건 → " + currentCount + "건";
             _timeLabel.Text = "알림 시각 " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
         }
     }

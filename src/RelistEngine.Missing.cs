@@ -69,6 +69,8 @@ namespace ItemManiaAutoRelist
                     "if(button)button.click();else if(typeof form.requestSubmit==='function')form.requestSubmit();else form.submit();" +
                     "return 'submitted';})()",
                     token);
+                // The password was sent into the page, so the evaluation's objects are released now.
+                await _client.ClearSensitiveRuntimeDataAsync(token);
                 if (!string.Equals(submitted, "submitted", StringComparison.Ordinal))
                 {
                     _log("로그인 입력창을 찾지 못해 자동 로그인을 진행하지 못했습니다: " + (submitted ?? "응답 없음"));

@@ -128,6 +128,8 @@ namespace ItemManiaAutoRelist.Tests
                             window.AccountLog(0));
                         PurchaseApplicationAlertDialog alert = Application.OpenForms.OfType<PurchaseApplicationAlertDialog>().Single();
                         Assert.Contains(Descendants(alert).OfType<Label>(), label => label.Text == "계정1(" + SellerId + ")에서\r\n구매신청이 들어왔습니다.");
+                        // Found by its trade number, the application comes with no counts, so no count line.
+                        Assert.DoesNotContain(Descendants(alert).OfType<Label>(), label => label.Text.StartsWith("구매신청 ", StringComparison.Ordinal));
                         Assert.Contains("[계정 1] 신규 거래번호 감지 / 구매신청 알림 / 거래 " + tradeId + " · 카이시넬 물품", window.AccountLog(0));
                         Assert.True(PumpUntil(() => spoken.ToString().Contains("[speech] 계정1에서 구매신청이 들어왔습니다"), TimeSpan.FromSeconds(10)),
                             spoken.ToString());
@@ -186,6 +188,8 @@ namespace ItemManiaAutoRelist.Tests
                     excludedWords.Text = "대리";
                     Pump();
                     Assert.Equal("대리", AccountPremiumListingExcludedWordsStore.GetWords(AccountConfig.PremiumInquiryProfileIndex));
+                    CheckBox collection = Descendants(page).OfType<CheckBox>().Single(box => box.Text == "전용 프로필 검열 사용");
+                    collection.Checked = true;
 
                     window.Click(ButtonNamed(page, "현재 접수 계정 로그인"));
 
@@ -200,6 +204,10 @@ namespace ItemManiaAutoRelist.Tests
                     Assert.Contains("프리미엄 검열 제외 단어 일치: 대리 1/3 · 대리 작업 해드립니다", log);
                     Assert.Contains("프리미엄 카드 감지 3건 / 상세 확인 3건 / 제외글 1건(제외단어 1건: 대리 1건 / 내 글 0건)", log);
                     Assert.Contains(Descendants(page).OfType<Label>(), label => label.Text.StartsWith("검열 저장 글 2건", StringComparison.Ordinal));
+
+                    // Turned off, the choice holds for the profiles built after it.
+                    collection.Checked = false;
+                    Assert.False(AccountConfig.CreatePremiumInquiryProfile(0).OtherListingReviewEnabled);
                 }
                 finally
                 {
