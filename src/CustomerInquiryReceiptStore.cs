@@ -28,6 +28,7 @@ namespace ItemManiaAutoRelist
         private static readonly object SyncRoot = new object();
         private static readonly JavaScriptSerializer Serializer = new JavaScriptSerializer();
         private const int MaximumEntries = 500;
+        private static Exception lastReadError;
 
         internal static List<CustomerInquiryReceipt> GetEntries()
         {
@@ -124,6 +125,9 @@ namespace ItemManiaAutoRelist
             lock (SyncRoot)
             {
                 var entries = ReadEntries();
+                // An unreadable file is copied aside before the save below replaces it.
+                if (lastReadError != null)
+                    File.Copy(GetPath(), GetPath() + ".bak", true);
                 var productNumbers = ExtractProductNumbers(inquiryText);
                 // A receipt is kept even when the text names no numbers; its count is then 0.
                 entries.Insert(0, new CustomerInquiryReceipt
@@ -140,6 +144,7 @@ namespace ItemManiaAutoRelist
 
         private static List<CustomerInquiryReceipt> ReadEntries()
         {
+            lastReadError = null;
             try
             {
                 var path = GetPath();
@@ -162,7 +167,11 @@ namespace ItemManiaAutoRelist
                 }
                 return validEntries;
             }
-            catch { return new List<CustomerInquiryReceipt>(); }
+            catch (Exception ex)
+            {
+                lastReadError = ex;
+                return new List<CustomerInquiryReceipt>();
+            }
         }
 
         private static void SaveEntries(List<CustomerInquiryReceipt> entries)
