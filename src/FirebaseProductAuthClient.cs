@@ -1617,10 +1617,21 @@ namespace ItemManiaAutoRelist
                 {
                     payload = Encoding.UTF8.GetBytes(body);
                     request.ContentLength = payload.Length;
-                    using (var requestStream = await request.GetRequestStreamAsync().ConfigureAwait(false))
+                    try
                     {
-                        await requestStream.WriteAsync(payload, 0, payload.Length, token)
-                            .ConfigureAwait(false);
+                        using (var requestStream = await request.GetRequestStreamAsync().ConfigureAwait(false))
+                        {
+                            await requestStream.WriteAsync(payload, 0, payload.Length, token)
+                                .ConfigureAwait(false);
+                        }
+                    }
+                    catch (WebException) when (token.IsCancellationRequested)
+                    {
+                        throw new OperationCanceledException(token);
+                    }
+                    catch (WebException)
+                    {
+                        throw new ProductAuthException("로그인 서버에 연결하지 못했습니다. 인터넷 연결을 확인해 주세요.", false, false);
                     }
                 }
                 // Abort is registered only after the body is written. The write itself is

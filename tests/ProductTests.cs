@@ -281,6 +281,10 @@ namespace ItemManiaAutoRelist.Tests
             await Assert.ThrowsAsync<ProductAuthException>(() => client.SaveAsync(null, 7, "seller", "password"));
             await Assert.ThrowsAsync<ProductAuthException>(() =>
                 client.SaveAsync(new ProductAuthSession { UserId = "user", IdToken = "token" }, 7, " ", "password"));
+            // No service runs in this class, so the request cannot connect.
+            ProductAuthException unreachable = await Assert.ThrowsAsync<ProductAuthException>(() =>
+                client.SaveAsync(new ProductAuthSession { UserId = "user", IdToken = "token" }, 7, "seller", "password"));
+            Assert.Contains("연결하지 못했습니다", unreachable.Message);
             Assert.False(AccountCredentialStore.Exists(credentialIndex));
         }
 
