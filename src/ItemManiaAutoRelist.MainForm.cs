@@ -32,7 +32,7 @@ internal sealed partial class MainForm : Form
             )
                 roundedTable.BorderColor = palette.Border;
 
-            if (child is Panel panel)
+            if (child is Panel panel && child is not TableLayoutPanel)
             {
                 // Unknown roles, and controls with no role, fall back to Card.
                 panel.BackColor = role switch
