@@ -370,7 +370,8 @@ namespace ItemManiaAutoRelist
     internal sealed class StateStore
     {
         private readonly string _path;
-        private readonly JavaScriptSerializer _serializer = new JavaScriptSerializer();
+        private readonly JavaScriptSerializer _serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+        private bool _loadFailed;
         /// <summary>
         /// Creates the storage root up front so Load and Save do not fail on a missing directory.
         /// </summary>
@@ -383,7 +384,7 @@ namespace ItemManiaAutoRelist
 
         /// <summary>
         /// Never throws: a missing file, a null result or any read or parse failure all yield a
-        /// fresh default state, so a corrupt file is silently replaced on the next Save.
+        /// fresh default state; an unreadable file is copied aside before the next Save replaces it.
         /// </summary>
         internal MacroState Load()
         {
@@ -401,10 +402,12 @@ namespace ItemManiaAutoRelist
                 // Properties absent from the JSON keep their constructor defaults, but explicit
                 // nulls and out-of-range numbers are repaired here before the state is used.
                 state.Normalize();
+                _loadFailed = false;
                 return state;
             }
             catch
             {
+                _loadFailed = File.Exists(_path);
                 return new MacroState();
             }
         }
@@ -417,6 +420,11 @@ namespace ItemManiaAutoRelist
             var tempPath = _path + ".tmp";
             var json = _serializer.Serialize(state);
             File.WriteAllText(tempPath, json, new UTF8Encoding(false));
+            if (_loadFailed && File.Exists(_path))
+            {
+                File.Copy(_path, _path + ".bak", true);
+                _loadFailed = false;
+            }
             // File.Move on .NET Framework throws when the destination exists, so an existing file
             // is overwritten by copy and the temp file removed afterwards; Move is used only for
             // the first save.
