@@ -659,7 +659,7 @@ namespace ItemManiaAutoRelist
             // animation.
             _settingsDrawerContent.Resize += (s, e) => ResizeSettingsDrawerControls();
             drawer.Controls.Add(_settingsDrawerContent);
-            drawer.Controls.SetChildIndex(header, 0);
+            drawer.Controls.SetChildIndex(_settingsDrawerContent, 0);
             return drawer;
         }
 

@@ -33,6 +33,12 @@ namespace ItemManiaAutoRelist.Tests
                     Assert.False(cards[0].Visible);
                     Assert.True(cards[1].Visible);
                     Assert.Contains(Descendants(form).OfType<Button>(), button => button.Text == "계정2 설정");
+
+                    // The settings drawer opens with its content below the header.
+                    ((Button)PrivateField(form, "_optionsButton")).PerformClick();
+                    Control drawerContent = FindByTag(form, "drawer-content").Single();
+                    Assert.True(PumpUntil(() => drawerContent.Parent.Visible, TimeSpan.FromSeconds(5)));
+                    Assert.True(drawerContent.Top >= drawerContent.Parent.Controls.OfType<TableLayoutPanel>().Single().Bottom);
                 }
                 finally
                 {
