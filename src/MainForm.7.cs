@@ -101,7 +101,7 @@ namespace ItemManiaAutoRelist
 
             // The ListView is rebuilt only when the signature differs from the one kept in Tag.
             // The progress, badge and tooltips above still update on every call.
-            string signature = CreateServerListSignature(status.ServerCounts);
+            string signature = CreateServerListSignature(status.ServerCounts ?? new List<ServerCounter>());
             if (string.Equals(dashboard.ServerList.Tag as string, signature, StringComparison.Ordinal))
                 return;
 
@@ -114,7 +114,7 @@ namespace ItemManiaAutoRelist
             int pendingCount = 0;
             int hiddenCount = 0;
             int waitingCount = 0;
-            for (int index = 0; index < status.ServerCounts.Count; index++)
+            for (int index = 0; index < counterCount; index++)
             {
                 ServerCounter source = status.ServerCounts[index];
                 // The rate is shown only for the "정상" state. A negative ExpectedPerHour means it
@@ -179,7 +179,7 @@ namespace ItemManiaAutoRelist
             dashboard.ServerList.SelectedIndices.Clear();
             dashboard.ServerList.FocusedItem = null;
             if (dashboard.ServerFooterValue != null)
-                dashboard.ServerFooterValue.SetCounts(status.ServerCounts.Count, readableCount, pendingCount, waitingCount, hiddenCount);
+                dashboard.ServerFooterValue.SetCounts(counterCount, readableCount, pendingCount, waitingCount, hiddenCount);
             ResizeServerColumns(dashboard.ServerList);
         }
         /// <summary>멤버 상태를 통해 화면 상태 상호작용을 보조합니다.</summary>
