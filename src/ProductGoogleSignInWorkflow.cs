@@ -20,6 +20,7 @@ namespace ItemManiaAutoRelist
         private bool _dirty;
         private bool _syncing;
         private bool _disposed;
+        private int _changeVersion;
         private DateTime _nextAttemptUtc;
 
         internal ProductCloudSettingsCoordinator(ProductAuthSession session, Action<string> log)
@@ -52,6 +53,7 @@ namespace ItemManiaAutoRelist
         {
             ProductAuthSession session;
             bool bootstrap;
+            int version;
             lock (_syncRoot)
             {
                 // _syncing allows only one pass at a time. Passes that find nothing dirty or
@@ -62,6 +64,7 @@ namespace ItemManiaAutoRelist
                 // While the login bootstrap has not succeeded, every pass retries the full
                 // bootstrap instead of an upload.
                 bootstrap = !_bootstrapSucceeded;
+                version = _changeVersion;
             }
 
             try
@@ -94,8 +97,8 @@ namespace ItemManiaAutoRelist
                         lock (_syncRoot)
                         {
                             _remote = document;
-                            _dirty = false;
-                            _nextAttemptUtc = DateTime.UtcNow.AddMinutes(10);
+                            _dirty = _changeVersion != version;
+                            _nextAttemptUtc = _dirty ? DateTime.UtcNow.AddSeconds(3) : DateTime.UtcNow.AddMinutes(10);
                         }
                         if (changed) _log?.Invoke("변경된 계정 설정과 등록 사진을 클라우드에 동기화했습니다.");
                     }
@@ -170,6 +173,7 @@ namespace ItemManiaAutoRelist
                 // events is handled in one pass, and this also cuts short any longer wait already
                 // scheduled.
                 _nextAttemptUtc = DateTime.UtcNow.AddSeconds(3);
+                _changeVersion++;
             }
         }
         private static bool IsSyncablePath(string path)
