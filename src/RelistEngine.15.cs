@@ -190,15 +190,20 @@ namespace ItemManiaAutoRelist
                 // label, 2 for premium markup, and 1 for a bare confirm label. Cancel, close,
                 // back, extend and terminate labels are skipped. A tie at the top score fails as
                 // 'submit-count:N' and nothing is clicked.
+                int dialogCountBeforeSubmit;
+                lock (dialogSync)
+                {
+                    dialogCountBeforeSubmit = dialogMessages.Count;
+                }
                 string submitResult = await _client.EvaluateStringAsync(submitScript, token);
                 bool submitted = string.Equals(submitResult, "clicked", StringComparison.Ordinal);
                 await _client.TryAcceptDialogAsync(token);
                 await Task.Delay(1200, token);
                 lock (dialogSync)
                 {
-                    // A site dialog appearing counts as proof of submission even when the script
-                    // did not report 'clicked'.
-                    if (!submitted && dialogMessages.Count > 0)
+                    // A site dialog appearing after the submit script ran counts as proof of
+                    // submission even when the script did not report 'clicked'.
+                    if (!submitted && dialogMessages.Count > dialogCountBeforeSubmit)
                     {
                         submitted = true;
                     }
