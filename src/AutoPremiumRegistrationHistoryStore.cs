@@ -32,6 +32,7 @@ namespace ItemManiaAutoRelist
         private static readonly object SyncRoot = new object();
         private static readonly JavaScriptSerializer Serializer = new JavaScriptSerializer();
         private const int MaximumEntries = 2000;
+        private static Exception lastReadError;
 
         internal static List<AutoPremiumRegistrationHistoryEntry> GetEntries(int accountIndex)
         {
@@ -127,6 +128,7 @@ namespace ItemManiaAutoRelist
 
         private static List<AutoPremiumRegistrationHistoryEntry> ReadEntries()
         {
+            lastReadError = null;
             try
             {
                 var path = GetPath();
@@ -145,10 +147,11 @@ namespace ItemManiaAutoRelist
                     .Take(MaximumEntries)
                     .ToList();
             }
-            catch
+            catch (Exception ex)
             {
-                // A read failure yields an empty list, which the next Record or reindex then saves
-                // over the file.
+                // A read failure yields an empty list. The next Record or reindex copies the
+                // unreadable file aside before it saves over it.
+                lastReadError = ex;
                 return new List<AutoPremiumRegistrationHistoryEntry>();
             }
         }
@@ -191,6 +194,8 @@ namespace ItemManiaAutoRelist
         {
             var path = GetPath();
             Directory.CreateDirectory(Path.GetDirectoryName(path));
+            if (lastReadError != null)
+                File.Copy(path, path + ".bak", true);
             File.WriteAllText(path, Serializer.Serialize(entries ?? new List<AutoPremiumRegistrationHistoryEntry>()), new UTF8Encoding(false));
         }
 
