@@ -17,7 +17,6 @@ namespace ItemManiaAutoRelist
     // Alrinix 4.0 모던 대시보드 UI의 `MainForm` 클래스입니다. 사이드바, 지갑, 공통 헤더, 상세 운영 페이지를 조합해 고객 화면을 만듭니다.
     internal sealed partial class MainForm : Form
     {
-        /// <summary>멤버 상태를 통해 화면 상태 상호작용을 보조합니다.</summary>
         private void RenderStatus(int accountIndex, EngineStatus status)
         {
             if (accountIndex < 0 || accountIndex >= _dashboards.Length) return;
@@ -182,7 +181,6 @@ namespace ItemManiaAutoRelist
                 dashboard.ServerFooterValue.SetCounts(counterCount, readableCount, pendingCount, waitingCount, hiddenCount);
             ResizeServerColumns(dashboard.ServerList);
         }
-        /// <summary>멤버 상태를 통해 화면 상태 상호작용을 보조합니다.</summary>
         private void UpdateDashboardStatusBadge(AccountDashboard dashboard, EngineStatus status, bool hasWarning)
         {
             if (dashboard == null || dashboard.StatusBadge == null) return;
@@ -204,7 +202,6 @@ namespace ItemManiaAutoRelist
                 ? (_darkTheme ? Color.FromArgb(18, 48, 35) : Color.FromArgb(230, 249, 236))
                 : (_darkTheme ? Color.FromArgb(30, 38, 52) : Color.FromArgb(239, 242, 247));
         }
-        /// <summary>멤버의 용도에 화면 로직이 의존하는 중앙 상태를 표시합니다.</summary>
         private static void SetControlText(Control control, string value)
         {
             string normal = value ?? "";
@@ -214,7 +211,6 @@ namespace ItemManiaAutoRelist
                 control.Text = normal;
         }
 
-        /// <summary>멤버의 용도에 화면 로직이 의존하는 중앙 상태를 표시합니다.</summary>
         private void SetToolTip(Control control, string value)
         {
             string normal = value ?? "";
@@ -249,7 +245,6 @@ namespace ItemManiaAutoRelist
             }
             return builder.ToString();
         }
-        /// <summary>멤버 상태를 통해 화면 상태 상호작용을 보조합니다.</summary>
         private void RefreshCountdowns()
         {
             // Countdowns are skipped while the window is being dragged. Memory is measured at most
@@ -268,7 +263,6 @@ namespace ItemManiaAutoRelist
                 _ = RefreshBrowserMemoryUsageAsync();
         }
 
-        /// <summary>멤버 상태를 통해 화면 상태 상호작용을 보조합니다.</summary>
         private void RefreshPremiumMonitorStatus(int accountIndex, EngineStatus status, int knownVisiblePremiumCount = -1)
         {
             if (accountIndex < 0 || accountIndex >= _dashboards.Length || status == null) return;
@@ -292,13 +286,11 @@ namespace ItemManiaAutoRelist
                 dashboard.PremiumAutoRenewValue.ForeColor = !autoEnabled ? palette.TextSecondary : autoPaused ? Color.FromArgb(245, 166, 35) : palette.Success;
         }
 
-        /// <summary>멤버 상태를 통해 화면 상태 상호작용을 보조합니다.</summary>
         private static string FormatPremiumRemaining(EngineStatus status, int visiblePremiumCount)
         {
             return FormatPremiumRemainingForDisplay(status == null ? 0L : status.PremiumRemainingUntilKoreaTicks, visiblePremiumCount, GetKoreaNowForDisplay());
         }
 
-        /// <summary>멤버의 용도에 화면 로직이 의존하는 중앙 상태를 표시합니다.</summary>
         internal static string FormatPremiumRemainingForDisplay(long premiumRemainingUntilKoreaTicks, int visiblePremiumCount, DateTime koreaNow)
         {
             // With no visible premium listing the result is "미사용", whatever the ticks are. The
@@ -318,7 +310,6 @@ namespace ItemManiaAutoRelist
             return totalMinutes.ToString() + "분";
         }
 
-        /// <summary>멤버 상태를 통해 화면 상태 상호작용을 보조합니다.</summary>
         private static string FormatRelativeRefreshTime(long utcTicks)
         {
             if (utcTicks <= 0L) return "확인 전";
@@ -334,7 +325,6 @@ namespace ItemManiaAutoRelist
             return Math.Max(1, (int)elapsed.TotalDays).ToString() + "일 전";
         }
 
-        /// <summary>멤버의 용도에 화면 로직이 의존하는 중앙 상태를 표시합니다.</summary>
         private static DateTime GetKoreaNowForDisplay()
         {
             try
@@ -352,7 +342,6 @@ namespace ItemManiaAutoRelist
             }
         }
 
-        /// <summary>멤버 상태를 통해 화면 상태 상호작용을 보조합니다.</summary>
         private async Task RefreshBrowserMemoryUsageAsync()
         {
             if (_browserMemoryRefreshInProgress || IsDisposed || _closeInProgress || IsUiUpdateSuspended) return;
@@ -405,7 +394,6 @@ namespace ItemManiaAutoRelist
             }
         }
 
-        /// <summary>멤버 상태를 통해 화면 상태 상호작용을 보조합니다.</summary>
         private void EvaluateProactiveBrowserMemoryRestart()
         {
             // A total physical memory of 0 means the machine size is unknown, so no threshold can
@@ -518,7 +506,6 @@ namespace ItemManiaAutoRelist
             }
         }
 
-        /// <summary>멤버 상태를 통해 화면 상태 상호작용을 보조합니다.</summary>
         private bool QueuePremiumInquiryBrowserMemoryRestart(string reason)
         {
             RelistEngine engine = _premiumInquiryEngine;
@@ -534,7 +521,6 @@ namespace ItemManiaAutoRelist
             return true;
         }
 
-        /// <summary>멤버 상태를 통해 화면 상태 상호작용을 보조합니다.</summary>
         private async Task RestartPremiumInquiryBrowserForMemoryAsync(RelistEngine engine, int expectedGeneration, string reason)
         {
             bool lockHeld = false;
@@ -582,7 +568,6 @@ namespace ItemManiaAutoRelist
             }
         }
 
-        /// <summary>멤버 상태를 통해 화면 상태 상호작용을 보조합니다.</summary>
         private void RenderBrowserMemoryValues()
         {
             for (int index = 0; index < _browserMemoryBytes.Length; index++)
@@ -609,7 +594,6 @@ namespace ItemManiaAutoRelist
             }
         }
 
-        /// <summary>멤버의 용도에 화면 로직이 의존하는 중앙 상태를 표시합니다.</summary>
         private static string FormatBrowserDataUsage(long bytes)
         {
             // The units are binary. For example, 1,572,864 bytes shows "1.5 MB" and 3,221,225,472
@@ -620,7 +604,6 @@ namespace ItemManiaAutoRelist
             return (bytes / (1024.0 * 1024.0 * 1024.0)).ToString("N2") + " GB";
         }
 
-        /// <summary>멤버의 용도에 화면 로직이 의존하는 중앙 상태를 표시합니다.</summary>
         private static string FormatNextRun(EngineStatus status)
         {
             if (status.NextRunUtcTicks <= 0L) return status.NextRun;
