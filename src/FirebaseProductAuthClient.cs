@@ -1652,14 +1652,13 @@ namespace ItemManiaAutoRelist
                     }
                     catch (WebException ex) when (ex.Response is HttpWebResponse failed)
                     {
-                        HttpWebResponse response = failed;
                         try
                         {
                             return await ReadResponseAsync(failed).ConfigureAwait(false);
                         }
                         finally
                         {
-                            response?.Dispose();
+                            failed.Dispose();
                         }
                     }
                     catch (WebException ex) when (token.IsCancellationRequested ||
