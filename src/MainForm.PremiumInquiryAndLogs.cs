@@ -376,9 +376,9 @@ namespace ItemManiaAutoRelist
             // Offsets run from firstOffset to firstOffset + 2, so all three slots are always
             // visited. With includeCurrent false, the start slot comes last. For example, start 2
             // checks 0, 1 and then 2. The result is -1 only when no slot has credentials.
-            for (int offset = firstOffset; offset < firstOffset + 3; offset++)
+            for (int offset = firstOffset; offset < firstOffset + PremiumInquiryProfileCount; offset++)
             {
-                int candidate = (normalizedStart + offset) % 3;
+                int candidate = (normalizedStart + offset) % PremiumInquiryProfileCount;
                 if (AccountCredentialStore.Exists(
                     AccountConfig.GetPremiumInquiryCredentialIndex(candidate)))
                 {
@@ -391,7 +391,7 @@ namespace ItemManiaAutoRelist
         private string GetPremiumInquiryProfileDescription()
         {
             int configuredCount = 0;
-            for (int slot = 0; slot < 3; slot++)
+            for (int slot = 0; slot < PremiumInquiryProfileCount; slot++)
             {
                 if (AccountCredentialStore.Exists(
                     AccountConfig.GetPremiumInquiryCredentialIndex(slot)))
