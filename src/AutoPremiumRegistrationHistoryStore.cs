@@ -32,7 +32,7 @@ namespace ItemManiaAutoRelist
         private static readonly object SyncRoot = new object();
         private static readonly JavaScriptSerializer Serializer = new JavaScriptSerializer();
         private const int MaximumEntries = 2000;
-        private static Exception lastReadError;
+        private static bool lastReadFailed;
 
         internal static List<AutoPremiumRegistrationHistoryEntry> GetEntries(int accountIndex)
         {
@@ -128,7 +128,7 @@ namespace ItemManiaAutoRelist
 
         private static List<AutoPremiumRegistrationHistoryEntry> ReadEntries()
         {
-            lastReadError = null;
+            lastReadFailed = false;
             try
             {
                 var path = GetPath();
@@ -147,11 +147,11 @@ namespace ItemManiaAutoRelist
                     .Take(MaximumEntries)
                     .ToList();
             }
-            catch (Exception ex)
+            catch
             {
                 // A read failure yields an empty list. The next Record or reindex copies the
                 // unreadable file aside before it saves over it.
-                lastReadError = ex;
+                lastReadFailed = true;
                 return new List<AutoPremiumRegistrationHistoryEntry>();
             }
         }
@@ -194,7 +194,7 @@ namespace ItemManiaAutoRelist
         {
             var path = GetPath();
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            if (lastReadError != null)
+            if (lastReadFailed)
                 File.Copy(path, path + ".bak", true);
             File.WriteAllText(path, Serializer.Serialize(entries ?? new List<AutoPremiumRegistrationHistoryEntry>()), new UTF8Encoding(false));
         }

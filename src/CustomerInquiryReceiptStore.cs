@@ -28,7 +28,7 @@ namespace ItemManiaAutoRelist
         private static readonly object SyncRoot = new object();
         private static readonly JavaScriptSerializer Serializer = new JavaScriptSerializer();
         private const int MaximumEntries = 500;
-        private static Exception lastReadError;
+        private static bool lastReadFailed;
 
         internal static List<CustomerInquiryReceipt> GetEntries()
         {
@@ -126,7 +126,7 @@ namespace ItemManiaAutoRelist
             {
                 var entries = ReadEntries();
                 // An unreadable file is copied aside before the save below replaces it.
-                if (lastReadError != null)
+                if (lastReadFailed)
                     File.Copy(GetPath(), GetPath() + ".bak", true);
                 var productNumbers = ExtractProductNumbers(inquiryText);
                 // A receipt is kept even when the text names no numbers; its count is then 0.
@@ -144,7 +144,7 @@ namespace ItemManiaAutoRelist
 
         private static List<CustomerInquiryReceipt> ReadEntries()
         {
-            lastReadError = null;
+            lastReadFailed = false;
             try
             {
                 var path = GetPath();
@@ -167,9 +167,9 @@ namespace ItemManiaAutoRelist
                 }
                 return validEntries;
             }
-            catch (Exception ex)
+            catch
             {
-                lastReadError = ex;
+                lastReadFailed = true;
                 return new List<CustomerInquiryReceipt>();
             }
         }
